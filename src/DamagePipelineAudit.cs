@@ -49,7 +49,7 @@ namespace bossadd
 
             // GetPatchInfo returns null when nothing patches the method, which is reported as "no
             // patches".
-            Patches info = Harmony.GetPatchInfo(method);
+            HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
             if (info == null)
             {
                 Plugin.Log.LogInfo($"[데미지파이프라인:확인] {label} — 패치 없음.");

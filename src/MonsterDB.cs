@@ -7,6 +7,7 @@ using UnityEngine;
 
 namespace bossadd
 {
+    [HarmonyPatch(typeof(ZNetScene), "Awake")]
     internal static class MonsterDB
     {
         private static GameObject s_templateHolder;

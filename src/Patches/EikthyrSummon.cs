@@ -267,7 +267,7 @@ namespace bossadd.Patches
                     }
                 }
 
-                if (mode != SummonTriggerMode.HealthStep)
+                if (mode != SummonTriggerMode.Health)
                 {
                     float now      = Time.time;
                     float interval = EikthyrSummonConfig.TimerInterval.Value;
