@@ -31,9 +31,16 @@ internal static class Program
         Console.WriteLine($"Spawned {bossName} ({boss.GetHealth():0}/{boss.GetMaxHealth():0} HP) 10 m from the player.");
 
         float nextHit = 0f;
+        float respawnAt = -1f;
         while (Time.time < TimeLimit && boss != null && !boss.IsDead())
         {
             player = Player.m_localPlayer;
+            if (player == null || player.IsDead())
+            {
+                // The game's respawn: a new body takes over a few seconds after death.
+                if (respawnAt < 0f) respawnAt = Time.time + 5f;
+                else if (Time.time >= respawnAt) { respawnAt = -1f; GameWorld.Respawn(); Console.WriteLine($"Player respawned at {Time.time:0.0} s."); }
+            }
             if (Time.time >= nextHit && player != null && !player.IsDead())
             {
                 nextHit = Time.time + 1f;
