@@ -210,12 +210,13 @@ public class Character : MonoBehaviour
         return false;
     }
 
-    /// <summary>Dies: marks the character dead and removes it from the world.</summary>
+    /// <summary>Dies: marks the character dead and removes it from the world; a player's body stays until the respawn replaces it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
         m_dead = true;
         if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set("dead", true);
+        if (IsPlayer()) return;
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
@@ -659,7 +660,7 @@ public class MonsterAI : BaseAI
         }
     }
 
-    /// <summary>The next item, in turn, whose interval has passed and whose health window and minimum range fit.</summary>
+    /// <summary>The next item, in turn, whose interval has passed and whose health window, minimum range and ground/air use fit.</summary>
     private ItemDrop.ItemData SelectItem(Humanoid humanoid, float distance)
     {
         List<ItemDrop.ItemData> items = humanoid.GetInventory().GetAllItems();
@@ -670,18 +671,19 @@ public class MonsterAI : BaseAI
             ItemDrop.ItemData.SharedData s = item.m_shared;
             if (m_lastUse.TryGetValue(item, out float last) && Time.time - last < s.m_aiAttackInterval) continue;
             if (hp < s.m_aiMinHealthPercentage || hp > s.m_aiMaxHealthPercentage || distance < s.m_aiAttackRangeMin) continue;
-            if (s.m_aiInDungeonOnly || s.m_aiInMistOnly) continue;
+            if (s.m_aiInDungeonOnly || s.m_aiInMistOnly || !(m_character.IsFlying() ? s.m_aiWhenFlying : s.m_aiWhenWalking)) continue;
             m_nextItem = (m_nextItem + i) % items.Count;
             return item;
         }
         return null;
     }
 
+    /// <summary>A random flier takes off after its ground time and lands after its air time, waiting for a running attack to end.</summary>
     private void UpdateFlight(float dt)
     {
-        if (!m_randomFly || m_character.InAttack()) return;
+        if (!m_randomFly) return;
         m_flightTimer += dt;
-        if (m_flightTimer < (m_character.m_flying ? m_airDuration : m_groundDuration)) return;
+        if (m_character.InAttack() || m_flightTimer < (m_character.m_flying ? m_airDuration : m_groundDuration)) return;
         m_flightTimer = 0f;
         m_character.m_flying = !m_character.m_flying;
         if (m_character.m_zanim != null) m_character.m_zanim.SetTrigger(m_character.m_flying ? "fly_takeoff" : "fly_land");
@@ -977,6 +979,8 @@ public class ItemDrop : MonoBehaviour
             public float m_aiMinHealthPercentage;
             public bool m_aiInDungeonOnly;
             public bool m_aiInMistOnly;
+            public bool m_aiWhenFlying = true;
+            public bool m_aiWhenWalking = true;
             public StatusEffect m_attackStatusEffect;
             public float m_attackStatusEffectChance = 1f;
             public bool m_blockable = true;
