@@ -21,8 +21,8 @@ public static class Content
         ("Player", "Human", 100f, false, new string[0]),
         ("Eikthyr", "$enemy_eikthyr", 500f, true, new[] { "Eikthyr_antler", "Eikthyr_stomp" }),
         ("gd_king", "$enemy_gdking", 2500f, true, new[] { "gd_king_stomp", "gd_king_shoot" }),
-        ("Bonemass", "$enemy_bonemass", 5000f, true, new[] { "bonemass_attack_punch", "bonemass_attack_throw" }),
-        ("Dragon", "$enemy_dragon", 7500f, true, new[] { "dragon_bite", "dragon_breath", "dragon_taunt" }),
+        ("Bonemass", "$enemy_bonemass", 5000f, true, new[] { "bonemass_attack_punch", "bonemass_attack_aoe", "bonemass_attack_throw" }),
+        ("Dragon", "$enemy_dragon", 7500f, true, new[] { "dragon_bite", "dragon_breath", "dragon_spit_shotgun", "dragon_taunt" }),
         ("GoblinKing", "$enemy_goblinking", 10000f, true, new[] { "GoblinKing_Beam", "GoblinKing_Meteors", "GoblinKing_Nova", "GoblinKing_Taunt" }),
         ("SeekerQueen", "$enemy_seekerqueen", 12500f, true, new[] { "SeekerQueen_Bite", "SeekerQueen_Slash", "SeekerQueen_Pierce", "SeekerQueen_Spit", "SeekerQueen_Teleport", "SeekerQueen_Call" }),
         ("Fader", "$enemy_fader", 10000f, true, null),
@@ -46,9 +46,11 @@ public static class Content
         ("gd_king_stomp", "stomp", Attack.AttackType.Area, 6f, 6f, 40f, null),
         ("gd_king_shoot", "shoot", Attack.AttackType.Projectile, 25f, 10f, 30f, "troll_throw_projectile"),
         ("bonemass_attack_punch", "attack_punch", Attack.AttackType.Horizontal, 4f, 2f, 60f, null),
+        ("bonemass_attack_aoe", "attack_aoe", Attack.AttackType.Area, 5f, 10f, 40f, null),
         ("bonemass_attack_throw", "attack_throw", Attack.AttackType.Projectile, 25f, 8f, 40f, "bonemass_throw_projectile"),
         ("dragon_bite", "attack_bite", Attack.AttackType.Horizontal, 6f, 3f, 80f, null),
-        ("dragon_breath", "attack_breath", Attack.AttackType.Projectile, 20f, 10f, 30f, "dragon_ice_projectile"),
+        ("dragon_breath", "attack_breath", Attack.AttackType.Horizontal, 15f, 10f, 30f, null),
+        ("dragon_spit_shotgun", "attack_spit", Attack.AttackType.Projectile, 30f, 4f, 30f, "dragon_ice_projectile"),
         ("dragon_taunt", "attack_taunt", Attack.AttackType.None, 30f, 20f, 0f, null),
         ("GoblinKing_Beam", "beam", Attack.AttackType.Projectile, 30f, 12f, 20f, "GoblinKing_Beam_projectile"),
         ("GoblinKing_Meteors", "spawn_meteors", Attack.AttackType.Projectile, 40f, 15f, 0f, "GoblinKing_spawn_meteors"),
@@ -56,11 +58,14 @@ public static class Content
         ("GoblinKing_Taunt", "taunt", Attack.AttackType.None, 30f, 30f, 0f, null),
         ("SeekerQueen_Bite", "attack_bite", Attack.AttackType.Horizontal, 5f, 3f, 90f, null),
         ("SeekerQueen_Slash", "attack_slash", Attack.AttackType.Horizontal, 5f, 3f, 80f, null),
-        ("SeekerQueen_Pierce", "attack_pierce", Attack.AttackType.Vertical, 6f, 4f, 100f, null),
+        ("SeekerQueen_Pierce", "attack_pierce", Attack.AttackType.Area, 6f, 4f, 100f, null),
         ("SeekerQueen_Spit", "attack_spit", Attack.AttackType.Projectile, 25f, 8f, 40f, "SeekerQueen_spit_projectile"),
         ("SeekerQueen_Teleport", "attack_teleport", Attack.AttackType.Projectile, 40f, 20f, 0f, "SeekerQueen_teleport"),
         ("SeekerQueen_Call", "attack_call", Attack.AttackType.Projectile, 40f, 30f, 0f, "SeekerQueen_call"),
     };
+
+    /// <summary>Attacks a random flier uses only in the air; its others only on the ground.</summary>
+    private static readonly string[] s_airAttacks = { "dragon_spit_shotgun" };
 
     /// <summary>Clip length and hit time of the slower attacks (others: 1.5 s, hit at 0.6 s).</summary>
     private static readonly (string Anim, float Length, float Hit)[] s_clipTimes =
@@ -140,6 +145,11 @@ public static class Content
         BuildProjectiles();
         foreach (var w in s_weapons) Weapon(w.Name, w.Anim, w.Type, w.Range, w.Interval, w.Damage, w.Projectile);
         foreach (var c in s_creatures) Creature(c.Name, c.Display, c.Health, c.Boss, c.Items);
+        s_byName["Tick_attack"].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attach = true;
+        // The spit's puddle goes after its particles' run, as the game's effects time out.
+        var puddle = s_byName["SeekerQueen_spithit"].AddComponent<TimedDestruction>();
+        puddle.m_timeout = 10f;
+        puddle.m_triggerOnAwake = true;
         BuildProps();
         Dress();
     }
@@ -150,8 +160,13 @@ public static class Content
         Projectile("troll_throw_projectile", null, 9.81f);
         Projectile("bonemass_throw_projectile", null, 9.81f);
         Projectile("dragon_ice_projectile", "fx_eikthyr_stomp", 0f);
+        s_byName["dragon_ice_projectile"].AddComponent<ImpactEffect>();
         Projectile("GoblinKing_Beam_projectile", null, 0f);
         Projectile("GoblinKing_Meteor", "fx_blobLava_explosion", 9.81f);
+        Projectile meteor = s_byName["GoblinKing_Meteor"].GetComponent<Projectile>();
+        meteor.m_damage.m_blunt = 30f;
+        meteor.m_damage.m_fire = 30f;
+        meteor.m_aoe = 3f;
         Projectile("SeekerQueen_spit_projectile", "SeekerQueen_spithit", 2f);
 
         SpawnAbility meteors = Prefab("GoblinKing_spawn_meteors", true).AddComponent<SpawnAbility>();
@@ -235,9 +250,12 @@ public static class Content
             m_attack = attack,
             m_aiAttackRange = type == Attack.AttackType.Horizontal || type == Attack.AttackType.Vertical ? range : Mathf.Min(range, 20f),
             m_aiAttackInterval = interval,
+            m_aiWhenFlying = System.Array.IndexOf(s_airAttacks, name) >= 0,
+            m_aiWhenWalking = System.Array.IndexOf(s_airAttacks, name) < 0,
         };
-        if (type == Attack.AttackType.Area) shared.m_damages.m_blunt = damage;
+        if (type == Attack.AttackType.Area || anim == "attack_throw") shared.m_damages.m_blunt = damage;
         else if (type == Attack.AttackType.Vertical) shared.m_damages.m_pierce = damage;
+        else if (anim == "beam") shared.m_damages.m_fire = damage;
         else shared.m_damages.m_slash = damage;
         go.AddComponent<ItemDrop>().m_itemData.m_shared = shared;
         s_items.Add(go);
@@ -271,8 +289,8 @@ public static class Content
         var clips = new List<AnimationClip>();
         foreach (GameObject item in defaults) clips.Add(Clip(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation));
         animator.runtimeAnimatorController = new RuntimeAnimatorController { name = name + "_controller", animationClips = clips.ToArray() };
-        go.AddComponent<MonsterAI>();
-        go.AddComponent<CharacterDrop>();
+        go.AddComponent<MonsterAI>().m_randomFly = name == "Dragon";
+        go.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop()); // its loot (a placeholder entry)
     }
 
     /// <summary>
