@@ -45,7 +45,7 @@ internal static class Program
             {
                 nextHit = Time.time + 1f;
                 HitData hit = new HitData();
-                hit.m_damage.m_slash = 60f;
+                hit.m_damage.m_slash = boss.GetMaxHealth() / 40f;
                 hit.m_point = boss.transform.position;
                 hit.m_dir = (boss.transform.position - player.transform.position).normalized;
                 hit.SetAttacker(player);
@@ -55,6 +55,8 @@ internal static class Program
         }
 
         Console.WriteLine($"Fight over at {Time.time:0.0} s.");
+        // A few more seconds, so what follows a boss's death (its helpers leaving) plays out.
+        EngineLoop.Run(10f);
         Console.WriteLine("Boss health: " + (boss != null ? boss.GetHealth().ToString("0") : "dead (removed)"));
         Console.WriteLine("Player health: " + (Player.m_localPlayer != null ? Player.m_localPlayer.GetHealth().ToString("0") : "none"));
         foreach (var group in Character.GetAllCharacters().GroupBy(c => c.name.Replace("(Clone)", "")).OrderBy(g => g.Key))

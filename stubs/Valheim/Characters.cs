@@ -519,7 +519,7 @@ public class Player : Humanoid
     public override bool IsPlayer() { return true; }
     public bool InEmote() { return m_emote != ""; }
     public string GetPlayerName() { return "Player"; }
-    public long GetPlayerID() { return ZDOMan.GetSessionID(); }
+    public long GetPlayerID() { return GetZDOID().ID; }
     public float GetBodyArmor() { return 0f; }
     public float GetEquipmentMovementModifier() { return 0f; }
     public float GetMaxCarryWeight() { return 300f; }

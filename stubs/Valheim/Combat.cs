@@ -577,3 +577,8 @@ public class TeleportAbility : MonoBehaviour, IProjectile
 public class Aoe : MonoBehaviour
 {
 }
+
+/// <summary>Plays effects where its object collides (no collisions here; the mod strips it from the ice shard).</summary>
+public class ImpactEffect : MonoBehaviour
+{
+}
