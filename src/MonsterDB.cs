@@ -211,8 +211,7 @@ namespace bossadd
             shared.m_aiAttackRange *= rangeMult;
             // A minimum range of zero stays zero, and only positive values are scaled.
             if (shared.m_aiAttackRangeMin > 0f) shared.m_aiAttackRangeMin *= rangeMult;
-            ScaleAttackRange(shared.m_attack, rangeMult);
-            ScaleAttackRange(shared.m_secondaryAttack, rangeMult);
+            // The hit reach (m_attackRange) is scaled per swing by MiniBonemassAttackRangePatch.
             shared.m_aiAttackInterval *= intervalMult;
 
             // The clone has to be in ObjectDB so that item lookups by name, such as those done
@@ -229,15 +228,6 @@ namespace bossadd
 
             s_weaponCloneCache[weaponPrefab] = clone;
             return clone;
-        }
-
-        private static void ScaleAttackRange(Attack attack, float mult)
-        {
-            if (attack == null || s_attackRangeField == null) return;
-            // m_attackRange is read through reflection; a missing value counts as 0, so scaling
-            // leaves it at 0.
-            float range = (float)(s_attackRangeField.GetValue(attack) ?? 0f);
-            s_attackRangeField.SetValue(attack, range * mult);
         }
 
         private static float GetAttackRange(Attack attack)

@@ -389,7 +389,9 @@ internal static class QueenThornFrenzy
         foreach (Character target in new List<Character>(Character.GetAllCharacters()))
         {
             if (target == null || target.IsDead() || target == queen) continue;
-            if (Vector3.Distance(target.transform.position, pos) > warnCircleRadius) continue;
+            Vector3 flat = target.transform.position - pos;
+            flat.y = 0f;
+            if (flat.magnitude > warnCircleRadius) continue;
             // The horizontal radius check alone would also hit targets on a ledge above or below
             // the circle.
             if (Mathf.Abs(target.transform.position.y - pos.y) > HitHeightTolerance) continue;

@@ -135,6 +135,29 @@ public class EffectList
     }
 }
 
+/// <summary>Removes its object <c>m_timeout</c> seconds after it wakes (an effect that has run its course).</summary>
+public class TimedDestruction : MonoBehaviour
+{
+    public float m_timeout = 1f;
+    public bool m_triggerOnAwake;
+
+    private float m_destroyAt = -1f;
+
+    private void Awake()
+    {
+        if (m_triggerOnAwake) m_destroyAt = Time.time + m_timeout;
+    }
+
+    private void Update()
+    {
+        if (m_destroyAt < 0f || Time.time < m_destroyAt) return;
+        m_destroyAt = -1f;
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
+}
+
 public static class Utils
 {
     /// <summary>The prefab name of an instance: its name without "(Clone)" or other suffix.</summary>
