@@ -277,7 +277,9 @@ namespace UnityEngine
 
         private void Collect<T>(List<T> list, bool children, bool includeInactive)
         {
-            if (!includeInactive && children && !activeInHierarchy)
+            // Only the searched object and what lies below it count, as for a prefab asset, which sits
+            // outside the scene and so has no active parents.
+            if (!includeInactive && children && !activeSelf)
             {
                 return;
             }

@@ -18,7 +18,7 @@ public static class Content
     /// <summary>Creatures: prefab, display name, health, boss, attack items (empty = one melee item "&lt;prefab&gt;_attack").</summary>
     private static readonly (string Name, string Display, float Health, bool Boss, string[] Items)[] s_creatures =
     {
-        ("Player", "Human", 100f, false, new string[0]),
+        ("Player", "Human", 250f, false, new string[0]),
         ("Eikthyr", "$enemy_eikthyr", 500f, true, new[] { "Eikthyr_antler", "Eikthyr_stomp" }),
         ("gd_king", "$enemy_gdking", 2500f, true, new[] { "gd_king_stomp", "gd_king_shoot" }),
         ("Bonemass", "$enemy_bonemass", 5000f, true, new[] { "bonemass_attack_punch", "bonemass_attack_aoe", "bonemass_attack_throw" }),

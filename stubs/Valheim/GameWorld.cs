@@ -9,12 +9,14 @@ using UnityEngine;
 public static class GameWorld
 {
     private static GameObject s_root;
+    private static bool s_menuDone;
     private static readonly HashSet<GameObject> s_beforeWorld = new HashSet<GameObject>();
 
     /// <summary>Loads a world (leaving the current one first) and returns the new local player at the origin.</summary>
     public static Player Start()
     {
         if (s_root != null) Leave();
+        if (!s_menuDone) MainMenu();
         s_beforeWorld.Clear();
         s_beforeWorld.UnionWith(Object.FindObjectsOfType<GameObject>());
         s_root = new GameObject("_GameMain");
@@ -31,6 +33,15 @@ public static class GameWorld
         _ = Localization.instance;
         Physics.GroundHeight = p => ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(p, out float h) ? h : 0f;
         return SpawnPlayer();
+    }
+
+    /// <summary>The main menu, once before the first world: it sets up its own object database, then its scene unloads.</summary>
+    private static void MainMenu()
+    {
+        s_menuDone = true;
+        var menu = new GameObject("FejdStartup");
+        menu.AddComponent<ObjectDB>();
+        Object.DestroyImmediate(menu);
     }
 
     /// <summary>The game's respawn: the old body goes and a new player from the "Player" prefab takes over.</summary>

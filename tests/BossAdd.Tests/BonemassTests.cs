@@ -252,7 +252,7 @@ namespace BossAdd.Tests
         {
             Throw(15f, 70f);
             Host.Run(0.8f);
-            Assert.Equal(100f - 20f - 30f, Player.GetHealth());
+            Assert.Equal(Player.GetMaxHealth() - 20f - 30f, Player.GetHealth());
             Assert.True(Player.GetSEMan().HaveStatusEffect(Ooze));
             Assert.Equal("오물투성이", Player.GetSEMan().GetStatusEffect(Ooze).m_name);
             Assert.Equal(3, Character.GetAllCharacters().Count(c => c.name.StartsWith("Draugr_Ranged") && Vector3.Distance(c.transform.position, Player.transform.position) < 7f));
@@ -264,7 +264,7 @@ namespace BossAdd.Tests
             Player.SetControls(Vector3.zero, false, false, false, false, true, true, false, false, false, false, false);
             Throw(15f, 90f);
             Host.Run(0.8f);
-            Assert.Equal(100f - 40f, Player.GetHealth());
+            Assert.Equal(Player.GetMaxHealth() - 40f, Player.GetHealth());
             Assert.True(Player.GetSEMan().HaveStatusEffect(Ooze));
         }
 
