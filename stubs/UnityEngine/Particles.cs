@@ -23,15 +23,12 @@ namespace UnityEngine
         [SerializeField] private ParticleSystemShapeType m_shapeType = ParticleSystemShapeType.Cone;
         [SerializeField] private float m_shapeRadius = 1f;
         [SerializeField] private Vector3 m_shapeScale = Vector3.one;
-        [SerializeField] private bool m_playing = true;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
-        public bool isPlaying => m_playing;
 
-        public void Play() => m_playing = true;
-        public void Stop() => m_playing = false;
+        public void Play() { }
 
         public struct MainModule
         {

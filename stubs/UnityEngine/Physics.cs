@@ -24,7 +24,7 @@ namespace UnityEngine
             distance = (origin.y - Ground(point)) / -dir.y;
             if (distance < 0f || distance > maxDistance) return false;
             point = origin + dir * distance;
-            hitInfo = new RaycastHit { point = point, normal = Vector3.up, distance = distance };
+            hitInfo = new RaycastHit { point = point };
             return true;
         }
 
@@ -44,10 +44,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        /// <summary>Null for the ground, which has no collider in the stand-in.</summary>
-        public Collider collider { get; set; }
     }
 
     [Flags]

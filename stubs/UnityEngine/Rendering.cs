@@ -272,7 +272,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_properties[name] = value;
         public void SetFloat(string name, float value) => m_properties[name] = value;
         public Color GetColor(string name) => m_properties.TryGetValue(name, out object v) && v is Color c ? c : default;
-        public float GetFloat(string name) => m_properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
 
         internal void CopyFrom(MaterialPropertyBlock source)
         {
@@ -321,10 +320,7 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height)
         {
-            format = textureFormat;
         }
-
-        public TextureFormat format { get; }
 
         public Color GetPixel(int x, int y) => m_pixels[Index(x, y)];
         public void SetPixel(int x, int y, Color color) => m_pixels[Index(x, y)] = color;

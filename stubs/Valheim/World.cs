@@ -68,17 +68,9 @@ public class ObjectDB : MonoBehaviour
 /// <summary>The running game session.</summary>
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
     }
 }
 

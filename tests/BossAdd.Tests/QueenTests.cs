@@ -124,6 +124,11 @@ namespace BossAdd.Tests
             Host.Run(1.7f);
             Assert.True(Player.GetHealth() < 5000f - QueenThornFrenzyConfig.Damage.Value);
             Assert.True(Has(Player, "BossAddQueenPierceFoot"));
+            // The effect slows by its multiplier, for its duration, and is in this world's ObjectDB.
+            Assert.Equal(10f * QueenThornFrenzyConfig.PierceFootSlowMultiplier.Value, Player.GetSEMan().ModifySpeed(10f), 3);
+            StatusEffect template = ObjectDB.instance.GetStatusEffect("BossAddQueenPierceFoot".GetStableHashCode());
+            Assert.Equal(QueenThornFrenzyConfig.PierceFootDuration.Value, template.m_ttl);
+            Assert.Equal("Pierced Foot", template.m_name);
             Assert.Contains(Object.FindObjectsOfType<GameObject>(), g => g.name.Contains("ThornFrenzy"));
 
             // Again, the player jumping as the first spikes rise: the spikes that find him in the air do nothing.
@@ -322,34 +327,17 @@ namespace BossAdd.Tests
             Tough();
             Character queen = Queen(new Vector3(0f, 0f, 5f));
             Attack(queen, "attack_pierce");
-            Host.Run(2f);
-            Assert.Equal(6, (int)Call("QueenThornFrenzyVfx", "GetCastCirclePeak"));
-            Assert.Equal(6, (int)Call("QueenThornFrenzyVfx", "GetCastPeak"));
-            Host.Run(2f);
+            // The cast's summary log reports the most circles and thorns alive at once.
+            Host.Run(4f);
+            Assert.True(Host.Logged("시전 중 최대 동시 가시=6개/원=6개"));
             Assert.DoesNotContain(Object.FindObjectsOfType<GameObject>(), g => g.name.StartsWith("QueenThornFrenzy"));
 
             // A new cast starts its peaks afresh.
             Set(QueenThornFrenzyConfig.CountMin, 2);
             Set(QueenThornFrenzyConfig.CountMax, 2);
             Attack(queen, "attack_pierce");
-            Host.Run(2f);
-            Assert.Equal(2, (int)Call("QueenThornFrenzyVfx", "GetCastCirclePeak"));
-            Assert.Equal(2, (int)Call("QueenThornFrenzyVfx", "GetCastPeak"));
-        }
-
-        [Fact]
-        public void PierceFoot_SlowsByItsMultiplierForItsDurationInEveryWorld()
-        {
-            StatusEffect template = ObjectDB.instance.GetStatusEffect("BossAddQueenPierceFoot".GetStableHashCode());
-            Assert.NotNull(template);
-            Assert.Equal(QueenThornFrenzyConfig.PierceFootDuration.Value, template.m_ttl);
-            Assert.Equal("Pierced Foot", template.m_name);
-            Tough();
-            Character queen = Queen(new Vector3(0f, 0f, 5f));
-            Attack(queen, "attack_pierce");
-            Host.Run(1.7f);
-            Assert.True(Has(Player, "BossAddQueenPierceFoot"));
-            Assert.Equal(10f * QueenThornFrenzyConfig.PierceFootSlowMultiplier.Value, Player.GetSEMan().ModifySpeed(10f), 3);
+            Host.Run(4f);
+            Assert.True(Host.Logged("시전 중 최대 동시 가시=2개/원=2개"));
         }
     }
 }
