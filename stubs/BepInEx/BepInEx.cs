@@ -56,17 +56,12 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
+        Error,
+        Warning,
+        Info,
+        Debug
     }
 
     /// <summary>Where every log line of every source ends up; hosts and tests listen here.</summary>
