@@ -197,6 +197,7 @@ namespace bossadd
                 {
                     _playerWasDead = true;
                     SummonBlocked  = true;
+                    _unblockTime   = 0f; // 유예 중 재사망 → 예정된 해제 취소
                     Log.LogInfo("[EikthyrSummon] 플레이어 사망 → 소환 차단 시작");
                 }
             }
@@ -206,9 +207,7 @@ namespace bossadd
                 if (_playerWasDead)
                 {
                     _playerWasDead = false;
-                    // Only the respawn edge schedules the unblock. A second death inside the
-                    // 3-second window leaves _unblockTime set, so the check below can still clear
-                    // SummonBlocked while the player is dead again.
+                    // Only the respawn edge schedules the unblock; a death edge cancels it.
                     _unblockTime   = Time.time + 3f; // 유예
                     Log.LogInfo("[EikthyrSummon] 플레이어 리스폰 → 3초 후 소환 재개 예정");
                 }

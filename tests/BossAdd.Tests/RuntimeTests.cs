@@ -75,7 +75,16 @@ namespace BossAdd.Tests
             Host.Run(2f);
             Assert.False(Host.Logged("체력 단계 트리거"));
 
+            // Dying again inside the grace keeps the block while dead; the next respawn starts a new grace.
             Player respawned = GameWorld.Respawn();
+            Host.Run(1f);
+            Host.Hit(respawned, 100000f);
+            Host.Run(2.5f);
+            Assert.True(respawned.IsDead());
+            Assert.True(Plugin.SummonBlocked);
+            Assert.False(Host.Logged("[EikthyrSummon] 소환 차단 해제"));
+
+            respawned = GameWorld.Respawn();
             Host.Run(2.5f);
             Assert.False(respawned.IsDead());
             Assert.True(Plugin.SummonBlocked);
