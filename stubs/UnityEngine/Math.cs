@@ -511,8 +511,6 @@ namespace UnityEngine
     {
         private static System.Random s_rng = new System.Random(0);
 
-        public static void InitState(int seed) => s_rng = new System.Random(seed);
-
         /// <summary>Float in [0, 1] inclusive.</summary>
         public static float value => (float)(s_rng.Next(0, 16777217) / 16777216.0);
 

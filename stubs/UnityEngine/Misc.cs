@@ -27,21 +27,13 @@ namespace UnityEngine
     public enum TextAnchor
     {
         UpperLeft,
-        UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleCenter
     }
 
     public enum TextAlignment
     {
         Left,
-        Center,
-        Right
+        Center
     }
 
     public class GUIStyleState

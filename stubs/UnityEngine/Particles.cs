@@ -157,42 +157,28 @@ namespace UnityEngine
     public enum ParticleSystemGradientMode
     {
         Color,
-        Gradient,
-        TwoColors,
-        TwoGradients,
-        RandomColor
+        TwoColors
     }
 
     public enum ParticleSystemScalingMode
     {
         Hierarchy,
-        Local,
-        Shape
+        Local
     }
 
     public enum ParticleSystemSimulationSpace
     {
-        Local,
-        World,
-        Custom
+        Local
     }
 
     public enum ParticleSystemStopAction
     {
-        None,
-        Disable,
-        Destroy,
-        Callback
+        None
     }
 
     public enum ParticleSystemRenderMode
     {
-        Billboard,
-        Stretch,
-        HorizontalBillboard,
-        VerticalBillboard,
-        Mesh,
-        None
+        Billboard
     }
 
     public enum ParticleSystemShapeType
@@ -203,10 +189,8 @@ namespace UnityEngine
         HemisphereShell,
         Cone,
         Box,
-        Mesh,
         ConeVolume,
         ConeVolumeShell,
-        Circle,
         BoxShell,
         BoxEdge,
         Donut

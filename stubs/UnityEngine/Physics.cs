@@ -59,8 +59,7 @@ namespace UnityEngine
     public enum RigidbodyInterpolation
     {
         None,
-        Interpolate,
-        Extrapolate
+        Interpolate
     }
 
     /// <summary>Keeps its settings and velocities; moving the body by them is the game stand-in's part.</summary>

@@ -283,9 +283,7 @@ namespace UnityEngine
 
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
         RealtimeEmissive = 1,
-        BakedEmissive = 2,
         EmissiveIsBlack = 4
     }
 
@@ -307,9 +305,7 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public class Texture2D : Texture
@@ -425,16 +421,12 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot,
-        Directional,
         Point
     }
 
     public enum LightShadows
     {
-        None,
-        Hard,
-        Soft
+        None
     }
 
     public class Light : Behaviour
@@ -458,8 +450,15 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        /// <summary>Nothing is rendered in the stand-in, so there is no main camera.</summary>
-        public static Camera main => null;
+        /// <summary>The game's one camera (on GameCamera's object), or null outside a world.</summary>
+        public static Camera main
+        {
+            get
+            {
+                Camera[] cameras = FindObjectsOfType<Camera>();
+                return cameras.Length > 0 ? cameras[0] : null;
+            }
+        }
     }
 }
 
@@ -468,8 +467,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 }

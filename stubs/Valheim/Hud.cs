@@ -238,7 +238,7 @@ public class EnemyHud : MonoBehaviour
     }
 }
 
-/// <summary>The camera; keeps the shake it was asked for (decays over time).</summary>
+/// <summary>The camera; carries the main camera and keeps the shake it was asked for (decays over time).</summary>
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
@@ -248,6 +248,7 @@ public class GameCamera : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        gameObject.AddComponent<Camera>();
     }
 
     private void OnDestroy()

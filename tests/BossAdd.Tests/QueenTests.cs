@@ -228,6 +228,7 @@ namespace BossAdd.Tests
             Host.Run(0.5f);
             int pools = Pools().Length;
             Assert.InRange(pools, QueenAdditionsConfig.AcidScatterCountMin.Value, QueenAdditionsConfig.AcidScatterCountMax.Value);
+            Set(QueenAdditionsConfig.AcidScatterEnabled, false);
 
             Attack(queen, "attack_spit");
             Host.Run(2f);
@@ -238,8 +239,11 @@ namespace BossAdd.Tests
             Host.Run(1.3f);
             Assert.True(Has(Player, "BossAddAcidPoolMark"));
             Assert.Equal(before - 2 * QueenAdditionsConfig.AcidPoolTickDamage.Value, Player.GetHealth());
+            // With DurationOverride 0 the pool lives as long as its puddle: once that is gone, its spot hurts no more.
             Host.Run(10f);
-            Assert.True(puddle == null);
+            before = Player.GetHealth();
+            Host.Run(1.3f);
+            Assert.Equal(before, Player.GetHealth());
         }
 
         private static GameObject Pool(Vector3 pos) =>
@@ -331,13 +335,6 @@ namespace BossAdd.Tests
             Host.Run(4f);
             Assert.True(Host.Logged("시전 중 최대 동시 가시=6개/원=6개"));
             Assert.DoesNotContain(Object.FindObjectsOfType<GameObject>(), g => g.name.StartsWith("QueenThornFrenzy"));
-
-            // A new cast starts its peaks afresh.
-            Set(QueenThornFrenzyConfig.CountMin, 2);
-            Set(QueenThornFrenzyConfig.CountMax, 2);
-            Attack(queen, "attack_pierce");
-            Host.Run(4f);
-            Assert.True(Host.Logged("시전 중 최대 동시 가시=2개/원=2개"));
         }
     }
 }

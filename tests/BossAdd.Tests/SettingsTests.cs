@@ -1,25 +1,26 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using bossadd;
 using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 using Xunit;
 
 namespace BossAdd.Tests
 {
     /// <summary>
     /// The settings a player sees before any fight: bossadd.cfg, its migrations and cleanup, and the names
-    /// and descriptions in two languages. "Next start" runs Plugin.Awake's config part on a new ConfigFile.
+    /// and descriptions in two languages. "Next start" is the built example started again in a folder of
+    /// this test's own, on a bossadd.cfg the test wrote: the plugin's own start, read back from its log and file.
     /// </summary>
     [Collection("game")]
     public class SettingsTests : WorldTest
     {
-        private readonly string _path = Path.Combine(Path.GetTempPath(), "bossadd-settings-" + Guid.NewGuid().ToString("N"), "bossadd.cfg");
-        private bool _restarted;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "bossadd-settings-" + Guid.NewGuid().ToString("N"));
+        private string CfgPath => Path.Combine(_folder, "BepInEx", "config", "bossadd.cfg");
 
         private static string LiveFile => File.ReadAllText(Path.Combine(Host.ConfigDir, "bossadd.cfg"));
 
@@ -41,70 +42,67 @@ namespace BossAdd.Tests
             string edited = Edit(file, "Eikthyr", ("(Boss Stat) HealthMultiplier", "500"), ("(Boss Stat) MoveSpeedMultiplier", "2.5"),
                 ("(Boss Stat) AttackSpeedMultiplier", "fast"), ("(Summon) TriggerMode", "timer"));
             edited = Edit(edited, "Bonemass", ("(Mini Resist) Blunt", "Weak"), ("(Mini Resist) Slash", "Sturdy"));
-            NextStart(edited);
-            BossStatEntry eikthyr = BossStatConfig.All["Eikthyr"];
-            Assert.Equal(100f, eikthyr.HealthMultiplier.Value);
-            Assert.Equal(2.5f, eikthyr.MoveSpeedMultiplier.Value);
-            Assert.Equal(1f, eikthyr.AttackSpeedMultiplier.Value);
-            Assert.Equal(SummonTriggerMode.Timer, EikthyrSummonConfig.TriggerMode.Value);
-            Assert.Equal("Weak", BonemassConfig.MiniResistBlunt.Value);
-            Assert.Equal("Inherit", BonemassConfig.MiniResistSlash.Value);
-            Assert.Contains("\n(Boss Stat) HealthMultiplier = 100\n", Edit(File.ReadAllText(_path), "Eikthyr"));
+            string log = NextStart(edited);
+            string saved = File.ReadAllText(CfgPath);
+            Assert.Equal("100", Value(saved, "Eikthyr", "(Boss Stat) HealthMultiplier"));
+            Assert.Equal("2.5", Value(saved, "Eikthyr", "(Boss Stat) MoveSpeedMultiplier"));
+            Assert.Equal("1", Value(saved, "Eikthyr", "(Boss Stat) AttackSpeedMultiplier"));
+            Assert.Equal("Timer", Value(saved, "Eikthyr", "(Summon) TriggerMode"));
+            Assert.Equal("Weak", Value(saved, "Bonemass", "(Mini Resist) Blunt"));
+            Assert.Equal("Inherit", Value(saved, "Bonemass", "(Mini Resist) Slash"));
 
-            // The game then holds the value read back: Eikthyr spawns with a hundredfold health.
+            // The game then holds the values read back: Eikthyr spawns with a hundredfold health and summons by timer.
             float baseHealth = ZNetScene.instance.GetPrefab("Eikthyr").GetComponent<Character>().m_health;
-            Character boss = Host.Spawn("Eikthyr", Player.transform.position + Vector3.forward * 10f);
-            Assert.Equal(baseHealth * 100f, boss.GetMaxHealth(), 1);
+            Assert.Contains($"Spawned Eikthyr ({baseHealth * 100f:0}/{baseHealth * 100f:0} HP)", log);
+            Assert.Contains("[EikthyrSummon] 타이머 트리거", log);
+            Assert.DoesNotContain("체력 단계 트리거", log);
         }
 
         [Fact]
         public void C3_OldDefaultsMigratedOnceAndPlayerValuesKept()
         {
-            NextStart("[The Queen]\n(HP Summon) HPStep = 25\n(Timer Summon) Enabled = true\n(Shadow Tick) ForcedRoarVanillaSummon = false\n"
+            string log = NextStart("[The Queen]\n(HP Summon) HPStep = 25\n(Timer Summon) Enabled = true\n(Shadow Tick) ForcedRoarVanillaSummon = false\n"
                 + "(Thorn Frenzy) WarnTime = 0.5\n(Undermine) Radius = 5\n(Undermine) HPThreshold = 60\n(Undermine) BurstVFX = fx_rock_hit\n"
                 + "(Acid Pool) StatusEffectName = 산성 웅덩이\n(Legion) BroodMorphWarnTime = 3\n");
-            Assert.Equal(10f, QueenConfig.BroodHPStep.Value);
-            Assert.False(QueenConfig.BroodTimerEnabled.Value);
-            Assert.True(QueenShadowTickConfig.ForcedRoarVanillaSummon.Value);
-            Assert.Equal(0.3f, QueenThornFrenzyConfig.WarnTime.Value);
-            Assert.True(Host.Logged("[그림자진드기:강제포효] ForcedRoarVanillaSummon 저장값(false)"));
-            Assert.True(Host.Logged("[퀸가시난무] WarnTime 저장값(0.5)"));
-            Assert.Equal(15f, QueenAdditionsConfig.UndermineRadius.Value);
-            Assert.Equal(60f, QueenAdditionsConfig.UndermineHPThreshold.Value);
-            Assert.Equal("vfx_gdking_stomp", QueenAdditionsConfig.UndermineBurstVFX.Value);
-            Assert.Equal("", QueenAdditionsConfig.AcidPoolStatusEffectName.Value);
-            Assert.Equal(5f, QueenHiveConfig.BroodMorphWarnTime.Value);
-            string saved = File.ReadAllText(_path);
+            string saved = File.ReadAllText(CfgPath);
+            Assert.Equal("10", Value(saved, "The Queen", "(HP Summon) HPStep"));
+            Assert.Equal("false", Value(saved, "The Queen", "(Timer Summon) Enabled"));
+            Assert.Equal("true", Value(saved, "The Queen", "(Shadow Tick) ForcedRoarVanillaSummon"));
+            Assert.Equal("0.3", Value(saved, "The Queen", "(Thorn Frenzy) WarnTime"));
+            Assert.Contains("[그림자진드기:강제포효] ForcedRoarVanillaSummon 저장값(false)", log);
+            Assert.Contains("[퀸가시난무] WarnTime 저장값(0.5)", log);
+            Assert.Equal("15", Value(saved, "The Queen", "(Undermine) Radius"));
+            Assert.Equal("60", Value(saved, "The Queen", "(Undermine) HPThreshold"));
+            Assert.Equal("vfx_gdking_stomp", Value(saved, "The Queen", "(Undermine) BurstVFX"));
+            Assert.Equal("", Value(saved, "The Queen", "(Acid Pool) StatusEffectName"));
+            Assert.Equal("5", Value(saved, "The Queen", "(Legion) BroodMorphWarnTime"));
             Assert.Equal(3, Regex.Matches(saved, @"^\(Migration\) (QueenConfig\.v123|ShadowTick\.ForcedRoar|ThornFrenzy\.WarnTime).* = true$", RegexOptions.Multiline).Count);
-            Assert.Contains("\n(HP Summon) HPStep = 10\n", saved);
 
             // The player picks the old values again: the one-time migrations leave them, the every-load swaps do not.
-            lock (Host.Log) Host.Log.Clear();
-            NextStart(Edit(saved, "The Queen", ("(HP Summon) HPStep", "25"), ("(Timer Summon) Enabled", "true"),
+            log = NextStart(Edit(saved, "The Queen", ("(HP Summon) HPStep", "25"), ("(Timer Summon) Enabled", "true"),
                 ("(Shadow Tick) ForcedRoarVanillaSummon", "false"), ("(Thorn Frenzy) WarnTime", "0.5"), ("(Undermine) Radius", "5")));
-            Assert.Equal(25f, QueenConfig.BroodHPStep.Value);
-            Assert.True(QueenConfig.BroodTimerEnabled.Value);
-            Assert.False(QueenShadowTickConfig.ForcedRoarVanillaSummon.Value);
-            Assert.Equal(0.5f, QueenThornFrenzyConfig.WarnTime.Value);
-            Assert.False(Host.Logged("1회성 교체함"));
-            Assert.Equal(15f, QueenAdditionsConfig.UndermineRadius.Value);
+            saved = File.ReadAllText(CfgPath);
+            Assert.Equal("25", Value(saved, "The Queen", "(HP Summon) HPStep"));
+            Assert.Equal("true", Value(saved, "The Queen", "(Timer Summon) Enabled"));
+            Assert.Equal("false", Value(saved, "The Queen", "(Shadow Tick) ForcedRoarVanillaSummon"));
+            Assert.Equal("0.5", Value(saved, "The Queen", "(Thorn Frenzy) WarnTime"));
+            Assert.DoesNotContain("1회성 교체함", log);
+            Assert.Equal("15", Value(saved, "The Queen", "(Undermine) Radius"));
         }
 
         [Fact]
         public void C4_ObsoleteQueenKeysRemovedOnStart()
         {
-            NextStart("[Moder]\n(Poison Field) Enabled = true\n[The Queen]\n(Poison Field) Enabled = true\n(Lurker Spikes) Damage = 40\n"
+            string log = NextStart("[Moder]\n(Poison Field) Enabled = true\n[The Queen]\n(Poison Field) Enabled = true\n(Lurker Spikes) Damage = 40\n"
                 + "(Divider) LS1 = false\n(My Own) Thing = 7\n");
-            Assert.True(Host.Logged("[설정 정리] 고아 설정 3개 제거 — [The Queen] (Poison Field) Enabled, [The Queen] (Lurker Spikes) Damage, [The Queen] (Divider) LS1."));
-            string queen = Edit(File.ReadAllText(_path), "The Queen");
+            Assert.Contains("[설정 정리] 고아 설정 3개 제거 — [The Queen] (Poison Field) Enabled, [The Queen] (Lurker Spikes) Damage, [The Queen] (Divider) LS1.", log);
+            string queen = Edit(File.ReadAllText(CfgPath), "The Queen");
             Assert.DoesNotMatch(@"\((Poison Field|Lurker Spikes)\)|LS1", queen);
             Assert.Contains("\n(My Own) Thing = 7\n", queen);
-            Assert.Contains("\n(Poison Field) Enabled = true\n", Edit(File.ReadAllText(_path), "Moder"));
+            Assert.Contains("\n(Poison Field) Enabled = true\n", Edit(File.ReadAllText(CfgPath), "Moder"));
 
             // A clean file is left as it is on the start after.
-            lock (Host.Log) Host.Log.Clear();
-            NextStart(File.ReadAllText(_path));
-            Assert.False(Host.Logged("[설정 정리]"));
+            Assert.DoesNotContain("[설정 정리]", NextStart(File.ReadAllText(CfgPath)));
         }
 
         [Fact]
@@ -112,37 +110,25 @@ namespace BossAdd.Tests
         {
             Assert.Contains("[BossAdd] Localization loaded: en (432 keys)", Host.StartupLog);
             Assert.DoesNotContain(Host.StartupLog, l => l.Contains("번역 누락"));
-            Dictionary<ConfigDefinition, string> english = Plugin.ConfigFile.ToDictionary(kv => kv.Key, kv => kv.Value.Description.Description);
             foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in Plugin.ConfigFile)
             {
-                Assert.True(english[kv.Key].Contains(' '), "raw key as description: " + kv.Key);
+                Assert.True(kv.Value.Description.Description.Contains(' '), "raw key as description: " + kv.Key);
                 ConfigurationManagerAttributes attrs = Attrs(kv.Value);
                 if (attrs.Browsable != false && !attrs.HideSettingName) Assert.Equal(kv.Key.Key, attrs.DispName);
             }
 
-            string language = PlayerPrefs.GetString("language", "English");
-            try
+            // Started in Korean, the plugin writes every description in Korean.
+            string log = NextStart(LiveFile, "--language", "Korean");
+            Assert.Contains("[BossAdd] Localization loaded: ko (432 keys)", log);
+            Assert.DoesNotContain("번역 누락", log);
+            string korean = File.ReadAllText(CfgPath);
+            foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in Plugin.ConfigFile)
             {
-                PlayerPrefs.SetString("language", "Korean");
-                ConfigFile korean = NextStart(LiveFile);
-                Assert.True(Host.Logged("[BossAdd] Localization loaded: ko (432 keys)"));
-                Assert.False(Host.Logged("번역 누락"));
-                var hangul = new Regex(@"^\([^)]*[가-힣][^)]*\) .*[가-힣]");
-                foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in korean)
-                {
-                    string desc = kv.Value.Description.Description;
-                    Assert.True(desc != english[kv.Key] && Regex.IsMatch(desc, "[가-힣]"), "no Korean description: " + kv.Key);
-                    ConfigurationManagerAttributes attrs = Attrs(kv.Value);
-                    if (attrs.Browsable != false && !attrs.HideSettingName) Assert.Matches(hangul, attrs.DispName);
-                    else Assert.Null(attrs.DispName);
-                }
-                Assert.Equal("(보스 스탯) 체력 배율", Attrs(korean[new ConfigDefinition("Eikthyr", "(Boss Stat) HealthMultiplier")]).DispName);
-                Assert.StartsWith("(유충 변태) ", Attrs(korean[new ConfigDefinition("The Queen", "(Legion) BroodMorphTime")]).DispName);
-            }
-            finally
-            {
-                PlayerPrefs.SetString("language", language);
-                LocalizationManager.Init();
+                string section = Edit(korean, kv.Key.Section);
+                int at = section.IndexOf("\n" + kv.Key.Key + " = ", StringComparison.Ordinal);
+                int desc = section.LastIndexOf("\n## ", at, StringComparison.Ordinal);
+                string text = section.Substring(desc + 4, section.IndexOf('\n', desc + 1) - desc - 4);
+                Assert.True(text != kv.Value.Description.Description && Regex.IsMatch(text, "[가-힣]"), "no Korean description: " + kv.Key);
             }
         }
 
@@ -156,7 +142,15 @@ namespace BossAdd.Tests
             {
                 Localization.instance.SetLanguage("Korean");
                 Assert.True(LocalizationManager.IsKorean);
+                var hangul = new Regex(@"^\([^)]*[가-힣][^)]*\) .*[가-힣]");
+                foreach (ConfigEntryBase entry in Plugin.ConfigFile.Select(kv => kv.Value))
+                {
+                    ConfigurationManagerAttributes attrs = Attrs(entry);
+                    if (attrs.Browsable != false && !attrs.HideSettingName) Assert.Matches(hangul, attrs.DispName);
+                    else Assert.Null(attrs.DispName);
+                }
                 Assert.Equal("(보스 스탯) 체력 배율", health.DispName);
+                Assert.StartsWith("(유충 변태) ", Attrs(Plugin.ConfigFile[new ConfigDefinition("The Queen", "(Legion) BroodMorphTime")]).DispName);
                 // Minimap and Chat both hook the switch, so the messages are re-run twice.
                 Assert.Equal(2, Host.CountLogged("현재 언어=한국어, 저장값='" + QueenHiveConfig.ShieldActivateMessage.Value + "' → 표시='우린 군단이다.'"));
                 Localization.instance.SetLanguage("English");
@@ -172,43 +166,31 @@ namespace BossAdd.Tests
         }
 
         /// <summary>
-        /// The plugin's next start on a file holding <paramref name="text"/>: what Plugin.Awake does with its
-        /// ConfigFile, on a new one. The config classes point at it until Dispose binds them back.
+        /// The plugin's next start on a file holding <paramref name="text"/>: the built example, started again in
+        /// this test's folder, plays its Eikthyr fight. Returns what it printed, the plugin's log among it.
         /// </summary>
-        private ConfigFile NextStart(string text)
+        private string NextStart(string text, params string[] options)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            File.WriteAllText(_path, text);
-            var cfg = new ConfigFile(_path, true);
-            _restarted = true;
-            LocalizationManager.Init();
-            BindAll(cfg);
-            AccessTools.Method("bossadd.OrphanConfigCleaner:Clean").Invoke(null, new object[] { cfg });
-            ConfigDisplayLocalization.ApplyDisplayNames(cfg);
-            LocalizationManager.WarnMissingDescriptions();
-            return cfg;
+            Directory.CreateDirectory(Path.GetDirectoryName(CfgPath));
+            File.WriteAllText(CfgPath, text);
+            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                WorkingDirectory = _folder,
+                RedirectStandardOutput = true,
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+            start.ArgumentList.Add("Eikthyr");
+            foreach (string option in options) start.ArgumentList.Add(option);
+            using Process example = Process.Start(start);
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+            Assert.True(example.ExitCode == 0, output);
+            return output;
         }
 
-        /// <summary>The Bind calls of Plugin.Awake, in its order.</summary>
-        private static void BindAll(ConfigFile cfg)
-        {
-            HPThresholdLatchConfig.Bind(cfg);
-            BossStatConfig.Bind(cfg);
-            EikthyrSummonConfig.Bind(cfg);
-            BossSummonConfig.Bind(cfg);
-            TheElderConfig.Bind(cfg);
-            BonemassConfig.Bind(cfg);
-            ModerConfig.Bind(cfg);
-            YagluthConfig.Bind(cfg);
-            QueenConfig.Bind(cfg);
-            QueenHiveConfig.Bind(cfg);
-            QueenAdditionsConfig.Bind(cfg);
-            QueenThornFrenzyConfig.Bind(cfg);
-            QueenVenomParalysisConfig.Bind(cfg);
-            QueenShadowTickConfig.Bind(cfg);
-            QueenSlapTempoConfig.Bind(cfg);
-            DevLogConfig.Bind(cfg);
-        }
+        /// <summary>The value written for <paramref name="key"/> in a section of a cfg text.</summary>
+        private static string Value(string text, string section, string key) =>
+            Regex.Match(Edit(text, section), "^" + Regex.Escape(key + " = ") + "(.*)$", RegexOptions.Multiline) is { Success: true } m ? m.Groups[1].Value : null;
 
         /// <summary>Section <paramref name="section"/> of a cfg text with the given values replaced (or just the section).</summary>
         private static string Edit(string text, string section, params (string key, string value)[] values)
@@ -229,12 +211,7 @@ namespace BossAdd.Tests
 
         public override void Dispose()
         {
-            if (_restarted)
-            {
-                // Bind on the plugin's own file returns its entries, so the config classes point back at them.
-                BindAll(Plugin.ConfigFile);
-                Directory.Delete(Path.GetDirectoryName(_path), true);
-            }
+            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
             base.Dispose();
         }
     }

@@ -268,6 +268,9 @@ namespace BossAdd.Tests
             Assert.Equal((float)ZNet.instance.GetTimeSeconds() + 300f, Zdo(boss).GetFloat("bossadd_yagluth_head_timelimit_endat"), 0.1f);
             EngineLoop.Run(1.5f);
             Assert.All(heads, h => Assert.Equal("04:59", h.GetComponentInChildren<TextMesh>().text));
+            // Each timer turns its face toward the camera, so it reads the right way round.
+            Assert.All(heads.Select(h => h.GetComponentInChildren<TextMesh>().transform),
+                t => Assert.InRange(Vector3.Angle(t.forward, t.position - Camera.main.transform.position), 0f, 1f));
 
             float health = boss.GetHealth();
             Host.Hit(boss, 1000f, Player);
