@@ -107,7 +107,7 @@ namespace bossadd
             return new Vector3(pos.x, pos.y + GroundOffset, pos.z);
         }
 
-        private static Mesh GetOrBuildUnitDiscMesh()
+        internal static Mesh GetOrBuildUnitDiscMesh()
         {
             // The mesh is built once on first use and then reused for the rest of the session.
             if (s_unitDiscMesh != null) return s_unitDiscMesh;

@@ -12,7 +12,6 @@ namespace bossadd.Patches;
 /// </summary>
 internal static class QueenThornFrenzyVfx
 {
-    private const int DiscSegments = 32;
     private const int SpikeSides = 6;
     /// <summary>Lifts the disc just above the ground so it does not flicker against it.</summary>
     private const float GroundOffset = 0.06f;
@@ -23,8 +22,7 @@ internal static class QueenThornFrenzyVfx
     private const float SfxLifetime = 3f;
     private static readonly Color SpikeColor = new Color(0.3f, 0.22f, 0.15f, 1f);
 
-    /// <summary>Shared unit meshes and materials, built on first use and dropped on scene unload.</summary>
-    private static Mesh s_discMesh;
+    /// <summary>Shared unit mesh and materials, built on first use and dropped on scene unload.</summary>
     private static Mesh s_spikeMesh;
     private static Material s_discMaterial;
     private static Material s_spikeMaterial;
@@ -46,7 +44,7 @@ internal static class QueenThornFrenzyVfx
 
         var go = new GameObject("QueenThornFrenzyCircle");
         go.transform.position = pos + Vector3.up * GroundOffset;
-        go.AddComponent<MeshFilter>().sharedMesh = GetDiscMesh();
+        go.AddComponent<MeshFilter>().sharedMesh = TelegraphFillDriver.GetOrBuildUnitDiscMesh();
         var mr = go.AddComponent<MeshRenderer>();
         mr.sharedMaterial = GetMaterial(ref s_discMaterial, Color.white);
         mr.shadowCastingMode = ShadowCastingMode.Off;
@@ -126,11 +124,10 @@ internal static class QueenThornFrenzyVfx
         s_liveSpikes.Clear();
         s_castPeakCircles = 0;
         s_castPeakSpikes = 0;
-        foreach (Object cached in new Object[] { s_discMesh, s_spikeMesh, s_discMaterial, s_spikeMaterial })
+        foreach (Object cached in new Object[] { s_spikeMesh, s_discMaterial, s_spikeMaterial })
         {
             if (cached != null) Object.Destroy(cached);
         }
-        s_discMesh = null;
         s_spikeMesh = null;
         s_discMaterial = null;
         s_spikeMaterial = null;
@@ -148,24 +145,6 @@ internal static class QueenThornFrenzyVfx
         return cached;
     }
 
-    /// <summary>A flat fan of radius 1 in the XZ plane: vertex 0 is the centre, 1..N the rim.</summary>
-    private static Mesh GetDiscMesh()
-    {
-        if (s_discMesh != null) return s_discMesh;
-        var verts = new Vector3[DiscSegments + 1];
-        var tris = new int[DiscSegments * 3];
-        for (int i = 0; i < DiscSegments; i++)
-        {
-            float angle = i / (float)DiscSegments * Mathf.PI * 2f;
-            verts[i + 1] = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-            tris[i * 3] = 0;
-            tris[i * 3 + 1] = i + 1;
-            tris[i * 3 + 2] = (i + 1) % DiscSegments + 1;
-        }
-        s_discMesh = BuildMesh("QueenThornFrenzyUnitDisc", verts, tris);
-        return s_discMesh;
-    }
-
     /// <summary>A cone of height 1 along +Y on a base of radius 1: vertex 0 is the tip, 1..N the base rim.</summary>
     private static Mesh GetSpikeMesh()
     {
@@ -181,18 +160,12 @@ internal static class QueenThornFrenzyVfx
             tris[i * 3 + 1] = (i + 1) % SpikeSides + 1;
             tris[i * 3 + 2] = i + 1;
         }
-        s_spikeMesh = BuildMesh("QueenThornFrenzyUnitSpike", verts, tris);
+        s_spikeMesh = new Mesh { name = "QueenThornFrenzyUnitSpike" };
+        s_spikeMesh.vertices = verts;
+        s_spikeMesh.triangles = tris;
+        s_spikeMesh.RecalculateNormals();
+        s_spikeMesh.RecalculateBounds();
         return s_spikeMesh;
-    }
-
-    private static Mesh BuildMesh(string name, Vector3[] verts, int[] tris)
-    {
-        var mesh = new Mesh { name = name };
-        mesh.vertices = verts;
-        mesh.triangles = tris;
-        mesh.RecalculateNormals();
-        mesh.RecalculateBounds();
-        return mesh;
     }
 }
 

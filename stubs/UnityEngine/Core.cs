@@ -60,15 +60,10 @@ namespace UnityEngine
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
 
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, default, default);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Cloner.Clone(original, null, true, position, rotation);
-
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, default, default);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Instantiate((Object)original, position, rotation);
+            (T)Cloner.Clone(original, null, true, position, rotation);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object =>
             (T)Cloner.Clone(original, parent, false, default, default);
@@ -202,17 +197,7 @@ namespace UnityEngine
             m_components.Add(c);
         }
 
-        public T GetComponent<T>()
-        {
-            foreach (Component c in m_components)
-            {
-                if (c is T t && !c.m_destroyed)
-                {
-                    return t;
-                }
-            }
-            return default;
-        }
+        public T GetComponent<T>() => GetComponent(typeof(T)) is T t ? t : default;
 
         public Component GetComponent(Type type)
         {
@@ -344,7 +329,6 @@ namespace UnityEngine
         public bool enabled
         {
             get => m_enabled;
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
                 if (m_enabled != value)
@@ -399,10 +383,6 @@ namespace UnityEngine
 
         internal void StopOwnCoroutines()
         {
-            if (EngineLoop.s_coroutines.Count == 0)
-            {
-                return;
-            }
             foreach (Coroutine co in EngineLoop.s_coroutines)
             {
                 if (co.m_owner == this)
@@ -538,13 +518,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Base of the values a coroutine may yield.</summary>
-    public class YieldInstruction
-    {
-    }
-
     /// <summary>Suspends a coroutine for a span of game time.</summary>
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float m_Seconds;
 
@@ -552,7 +527,7 @@ namespace UnityEngine
     }
 
     /// <summary>A running coroutine: a stack of nested enumerators and what it waits for.</summary>
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
@@ -723,22 +698,12 @@ namespace UnityEngine
 
         private static void FlushDestroys()
         {
-            if (s_pendingDestroy.Count == 0)
+            double now = Time.s_time + 1e-6;
+            List<(Object obj, double due)> ready = s_pendingDestroy.FindAll(p => p.due <= now);
+            s_pendingDestroy.RemoveAll(p => p.due <= now);
+            foreach ((Object obj, double _) in ready)
             {
-                return;
-            }
-            var due = new List<Object>();
-            for (int i = s_pendingDestroy.Count - 1; i >= 0; i--)
-            {
-                if (s_pendingDestroy[i].due <= Time.s_time + 1e-6)
-                {
-                    due.Add(s_pendingDestroy[i].obj);
-                    s_pendingDestroy.RemoveAt(i);
-                }
-            }
-            for (int i = due.Count - 1; i >= 0; i--)
-            {
-                Object.DestroyImmediate(due[i]);
+                Object.DestroyImmediate(obj);
             }
         }
 

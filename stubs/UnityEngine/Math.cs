@@ -104,15 +104,9 @@ namespace UnityEngine
 
         public float magnitude => Mathf.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
-        public Vector3 normalized => Normalize(this);
+        public Vector3 normalized => magnitude > 1E-05f ? this / magnitude : zero;
 
-        public void Normalize() => this = Normalize(this);
-
-        public static Vector3 Normalize(Vector3 value)
-        {
-            float m = value.magnitude;
-            return m > 1E-05f ? value / m : zero;
-        }
+        public void Normalize() => this = normalized;
 
         public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
         public static Vector3 Cross(Vector3 lhs, Vector3 rhs) =>
@@ -368,39 +362,17 @@ namespace UnityEngine
         private static byte ToByte(float v) => (byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
     }
 
-    /// <summary>Html colour strings (#RGB, #RRGGBB, #RRGGBBAA and a few names).</summary>
+    /// <summary>Html colour strings (#RRGGBB, #RRGGBBAA).</summary>
     public static class ColorUtility
     {
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
             color = new Color(0f, 0f, 0f, 0f);
-            if (string.IsNullOrEmpty(htmlString))
+            if (string.IsNullOrEmpty(htmlString) || htmlString[0] != '#')
             {
                 return false;
             }
-            if (htmlString[0] != '#')
-            {
-                switch (htmlString.ToLowerInvariant())
-                {
-                    case "red": color = new Color(1f, 0f, 0f); return true;
-                    case "green": color = new Color(0f, 1f, 0f); return true;
-                    case "blue": color = new Color(0f, 0f, 1f); return true;
-                    case "white": color = new Color(1f, 1f, 1f); return true;
-                    case "black": color = new Color(0f, 0f, 0f); return true;
-                    case "yellow": color = new Color(1f, 0.92156863f, 0.015686275f); return true;
-                    default: return false;
-                }
-            }
             string hex = htmlString.Substring(1);
-            if (hex.Length == 3 || hex.Length == 4)
-            {
-                string wide = "";
-                foreach (char ch in hex)
-                {
-                    wide += new string(ch, 2);
-                }
-                hex = wide;
-            }
             if ((hex.Length != 6 && hex.Length != 8)
                 || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v))
             {
@@ -434,11 +406,7 @@ namespace UnityEngine
             extents = size * 0.5f;
         }
 
-        public Vector3 size
-        {
-            get => extents * 2f;
-            set => extents = value * 0.5f;
-        }
+        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 

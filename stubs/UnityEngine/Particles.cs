@@ -39,7 +39,7 @@ namespace UnityEngine
                 m_ps = ps;
             }
 
-            public float duration { get => m_ps.m_duration; set => m_ps.m_duration = value; }
+            public float duration => m_ps.m_duration;
             public bool loop { get => m_ps.m_loop; set => m_ps.m_loop = value; }
             public MinMaxCurve startLifetime { get => m_ps.m_startLifetime; set => m_ps.m_startLifetime = value; }
             public MinMaxCurve startSpeed { get => m_ps.m_startSpeed; set => m_ps.m_startSpeed = value; }
@@ -74,7 +74,7 @@ namespace UnityEngine
                 m_ps = ps;
             }
 
-            public bool enabled { get => m_ps.m_shapeEnabled; set => m_ps.m_shapeEnabled = value; }
+            public bool enabled => m_ps.m_shapeEnabled;
             public ParticleSystemShapeType shapeType { get => m_ps.m_shapeType; set => m_ps.m_shapeType = value; }
             public float radius { get => m_ps.m_shapeRadius; set => m_ps.m_shapeRadius = value; }
             public Vector3 scale { get => m_ps.m_shapeScale; set => m_ps.m_shapeScale = value; }

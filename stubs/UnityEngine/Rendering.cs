@@ -1,6 +1,7 @@
 // Stand-in for Unity's rendering types (renderers, meshes, materials, textures, lights); plain data holders, nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -222,7 +223,6 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             this.shader = shader;
-            name = "";
         }
 
         public Material(Material source)
@@ -451,14 +451,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         /// <summary>The game's one camera (on GameCamera's object), or null outside a world.</summary>
-        public static Camera main
-        {
-            get
-            {
-                Camera[] cameras = FindObjectsOfType<Camera>();
-                return cameras.Length > 0 ? cameras[0] : null;
-            }
-        }
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault();
     }
 }
 

@@ -168,8 +168,8 @@ public class Character : MonoBehaviour
         if (hit.m_blockable && IsBlocking()) BlockAttack(hit, attacker);
         if (attacker != null && m_baseAI is MonsterAI ai) ai.SetTarget(attacker);
         if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
-        hit.ApplyResistance(m_damageModifiers, out HitData.DamageModifier mod);
-        ApplyDamage(hit, true, true, mod);
+        hit.ApplyResistance(m_damageModifiers);
+        ApplyDamage(hit, true, true);
         if (!IsStaggering() && hit.m_staggerMultiplier > 0f)
         {
             m_staggerDamage += hit.GetTotalDamage() * hit.m_staggerMultiplier;
@@ -217,8 +217,7 @@ public class Character : MonoBehaviour
         m_dead = true;
         if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set("dead", true);
         if (IsPlayer()) return;
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Destroy(gameObject);
+        ZNetScene.Remove(gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -322,13 +321,11 @@ public class Humanoid : Character
         if (!IsPlayer() && IsOwner()) GiveDefaultItems();
     }
 
-    /// <summary>Puts the default items (and one random weapon) into the inventory and equips the first.</summary>
+    /// <summary>Puts the default items into the inventory and equips the first (no creature here has random weapons).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GiveDefaultItems()
     {
-        var prefabs = new List<GameObject>(m_defaultItems);
-        if (m_randomWeapon.Length > 0) prefabs.Add(m_randomWeapon[UnityEngine.Random.Range(0, m_randomWeapon.Length)]);
-        foreach (GameObject prefab in prefabs)
+        foreach (GameObject prefab in m_defaultItems)
         {
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null) continue;
@@ -553,13 +550,11 @@ public class BaseAI : MonoBehaviour
     public float m_viewRange = 60f;
 
     protected Character m_character;
-    protected ZNetView m_nview;
     protected Character m_targetCreature;
 
     public virtual void Awake()
     {
         m_character = GetComponent<Character>();
-        m_nview = GetComponent<ZNetView>();
     }
 
     private void FixedUpdate()
@@ -716,7 +711,7 @@ public class SEMan
 
     /// <summary>Adds a copy of the effect (or restarts the one already there).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false)
     {
         if (statusEffect == null) return null;
         StatusEffect existing = GetStatusEffect(statusEffect.NameHash());
@@ -744,7 +739,7 @@ public class SEMan
             return existing;
         }
         StatusEffect template = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
-        return template != null ? AddStatusEffect(template, resetTime, itemLevel, skillLevel) : null;
+        return template != null ? AddStatusEffect(template, resetTime) : null;
     }
 
     public bool RemoveStatusEffect(int nameHash)

@@ -103,27 +103,9 @@ public class HitData
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
     public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
 
-    /// <summary>Scales each damage type by the target's modifier; reports the modifier of the largest type.</summary>
-    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    /// <summary>Scales each damage type by the target's modifier.</summary>
+    public void ApplyResistance(DamageModifiers modifiers)
     {
-        DamageTypes d = m_damage;
-        (float Amount, DamageModifier Mod)[] parts =
-        {
-            (d.m_blunt, modifiers.m_blunt), (d.m_slash, modifiers.m_slash), (d.m_pierce, modifiers.m_pierce),
-            (d.m_chop, modifiers.m_chop), (d.m_pickaxe, modifiers.m_pickaxe), (d.m_fire, modifiers.m_fire),
-            (d.m_frost, modifiers.m_frost), (d.m_lightning, modifiers.m_lightning), (d.m_poison, modifiers.m_poison),
-            (d.m_spirit, modifiers.m_spirit),
-        };
-        significantModifier = DamageModifier.Normal;
-        float largest = 0f;
-        foreach (var part in parts)
-        {
-            if (part.Amount > largest)
-            {
-                largest = part.Amount;
-                significantModifier = part.Mod;
-            }
-        }
         m_damage.m_blunt *= Factor(modifiers.m_blunt);
         m_damage.m_slash *= Factor(modifiers.m_slash);
         m_damage.m_pierce *= Factor(modifiers.m_pierce);
@@ -159,7 +141,7 @@ public class HitData
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area }
 
     public AttackType m_attackType;
     public string m_attackAnimation = "";
@@ -255,7 +237,6 @@ public class Attack
                 DoAreaAttack();
                 break;
             case AttackType.Projectile:
-            case AttackType.TriggerProjectile:
                 m_projectileAttackStarted = true;
                 m_projectileFireTimer = 0f;
                 break;
@@ -408,7 +389,7 @@ public class Projectile : MonoBehaviour, IProjectile
         m_ttl -= dt;
         if (m_ttl <= 0f)
         {
-            Remove(gameObject);
+            ZNetScene.Remove(gameObject);
             return;
         }
         m_vel += Vector3.down * (m_gravity * dt);
@@ -466,7 +447,7 @@ public class Projectile : MonoBehaviour, IProjectile
             IProjectile projectile = go.GetComponent<IProjectile>();
             if (projectile != null) projectile.Setup(m_owner, m_vel, -1f, null, null, null);
         }
-        Remove(gameObject);
+        ZNetScene.Remove(gameObject);
     }
 
     private void DamageCharacter(Character character, Vector3 hitPoint)
@@ -482,13 +463,6 @@ public class Projectile : MonoBehaviour, IProjectile
     private bool IsTarget(Character c)
     {
         return m_owner == null || m_owner.IsPlayer() || BaseAI.IsEnemy(m_owner, c);
-    }
-
-    /// <summary>Removes a networked object with its ZDO (or a plain one).</summary>
-    internal static void Remove(GameObject go)
-    {
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
-        else Destroy(go);
     }
 }
 
@@ -519,7 +493,7 @@ public class SpawnAbility : MonoBehaviour, IProjectile
             GameObject go = Instantiate(prefab, projectile ? point + Vector3.up * m_spawnHeight : point, Quaternion.identity);
             if (projectile) SetupProjectile(go.GetComponent<Projectile>(), point);
         }
-        Projectile.Remove(gameObject);
+        ZNetScene.Remove(gameObject);
     }
 
     /// <summary>The owner's AI target (this ability's own spot without one).</summary>
@@ -546,7 +520,7 @@ public class TriggerSpawnAbility : MonoBehaviour, IProjectile
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        Projectile.Remove(gameObject);
+        ZNetScene.Remove(gameObject);
     }
 }
 
@@ -569,7 +543,7 @@ public class TeleportAbility : MonoBehaviour, IProjectile
             pos.y = Character.GroundHeight(pos);
             owner.transform.position = pos;
         }
-        Projectile.Remove(gameObject);
+        ZNetScene.Remove(gameObject);
     }
 }
 

@@ -237,7 +237,6 @@ public static class Content
             m_attackType = type,
             m_attackAnimation = anim,
             m_attackRange = range,
-            m_attackAngle = 90f,
             m_projectileVel = 20f,
             m_projectileVelMin = 10f,
             m_projectileBursts = anim == "beam" ? 10 : 1,
@@ -395,7 +394,6 @@ public static class Content
         go.transform.SetParent(parent, false);
         ParticleSystem ps = go.AddComponent<ParticleSystem>();
         ParticleSystemRenderer r = go.GetComponent<ParticleSystemRenderer>();
-        if (r == null) r = go.AddComponent<ParticleSystemRenderer>();
         var m = new Material(Shader.Find("Particles/Standard Unlit")) { name = material };
         m.SetColor("_Color", Color.white);
         m.SetColor("_EmissionColor", new Color(0f, 0f, 0f, 1f));

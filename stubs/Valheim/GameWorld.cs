@@ -31,7 +31,7 @@ public static class GameWorld
         s_root.AddComponent<EnemyHud>();
         s_root.AddComponent<GameCamera>();
         _ = Localization.instance;
-        Physics.GroundHeight = p => ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(p, out float h) ? h : 0f;
+        Physics.GroundHeight = Character.GroundHeight;
         return SpawnPlayer();
     }
 

@@ -154,7 +154,7 @@ public class MessageHud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void ShowMessage(MessageType type, string text)
     {
         m_shown.Add(Localization.instance.Localize(text));
     }
@@ -271,17 +271,12 @@ public class GameCamera : MonoBehaviour
     }
 }
 
-/// <summary>Effect part that shakes the camera when spawned.</summary>
+/// <summary>Effect part that shakes the camera when spawned (no effect here has one; the mod only reads its settings).</summary>
 public class CamShaker : MonoBehaviour
 {
     public float m_strength = 1f;
     public float m_range = 50f;
     public bool m_continous;
-
-    private void Start()
-    {
-        GameCamera.instance?.AddShake(transform.position, m_range, m_strength, m_continous);
-    }
 }
 
 /// <summary>Translations: "$key" tokens replaced by words of the selected language.</summary>

@@ -248,8 +248,6 @@ public class ZPackage
 /// <summary>The networked part of a GameObject: binds it to a ZDO and carries its RPCs.</summary>
 public class ZNetView : MonoBehaviour
 {
-    public const long Everybody = 0L;
-
     /// <summary>Set by ZNetScene.CreateObject so the next Awake adopts an existing ZDO.</summary>
     public static bool m_useInitZDO;
     public static ZDO m_initZDO;
@@ -284,23 +282,13 @@ public class ZNetView : MonoBehaviour
     /// <summary>Calls the RPC on the owner, which is always this machine.</summary>
     public void InvokeRPC(string method, params object[] parameters)
     {
-        InvokeRPC(m_zdo != null ? m_zdo.GetOwner() : Everybody, method, parameters);
-    }
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (m_zdo == null) return;
-        if (targetID == Everybody || targetID == ZDOMan.GetSessionID())
-        {
-            m_functions.Invoke(ZDOMan.GetSessionID(), method, parameters);
-        }
+        if (m_zdo != null) m_functions.Invoke(ZDOMan.GetSessionID(), method, parameters);
     }
 
     /// <summary>Removes the object and its ZDO from the world.</summary>
     public void Destroy()
     {
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else UnityEngine.Object.Destroy(gameObject);
+        ZNetScene.Remove(gameObject);
     }
 }
 
@@ -382,6 +370,13 @@ public class ZNetScene : MonoBehaviour
             view.ResetZDO();
         }
         UnityEngine.Object.Destroy(go);
+    }
+
+    /// <summary>Destroys through the scene (ZDO included), or plainly when no world is loaded.</summary>
+    internal static void Remove(GameObject go)
+    {
+        if (instance != null) instance.Destroy(go);
+        else UnityEngine.Object.Destroy(go);
     }
 
     /// <summary>Builds the object of a ZDO that has none yet (a ZDO received or loaded).</summary>

@@ -47,12 +47,7 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name)
     {
-        return GetItemPrefab(name.GetStableHashCode());
-    }
-
-    public GameObject GetItemPrefab(int hash)
-    {
-        return m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
+        return m_itemByHash.TryGetValue(name.GetStableHashCode(), out GameObject item) ? item : null;
     }
 
     public StatusEffect GetStatusEffect(int nameHash)
@@ -144,9 +139,7 @@ public class TimedDestruction : MonoBehaviour
     {
         if (m_destroyAt < 0f || Time.time < m_destroyAt) return;
         m_destroyAt = -1f;
-        ZNetView nview = GetComponent<ZNetView>();
-        if (nview != null && nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Destroy(gameObject);
+        ZNetScene.Remove(gameObject);
     }
 }
 
@@ -155,11 +148,7 @@ public static class Utils
     /// <summary>The prefab name of an instance: its name without "(Clone)" or other suffix.</summary>
     public static string GetPrefabName(GameObject gameObject)
     {
-        return GetPrefabName(gameObject.name);
-    }
-
-    public static string GetPrefabName(string name)
-    {
+        string name = gameObject.name;
         int cut = name.IndexOf('(');
         return (cut >= 0 ? name.Substring(0, cut) : name).Trim();
     }

@@ -10,8 +10,6 @@ namespace BossAdd.Tests
     [Collection("game")]
     public class AllBossesTests : WorldTest
     {
-        private static ZDO Zdo(Character c) => c.GetComponent<ZNetView>().GetZDO();
-
         private static int ShownCount(string text) => Host.Shown.Count(m => m == text);
 
         /// <summary>A boss 100 m from the player: out of its view, so it does not fight unless hit by the player.</summary>

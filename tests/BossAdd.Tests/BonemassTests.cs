@@ -30,8 +30,6 @@ namespace BossAdd.Tests
 
         private static Character Mini(int index) => Minis().First(c => c.name.StartsWith(Names[index]));
 
-        private static ZDO Zdo(Character c) => c.GetComponent<ZNetView>().GetZDO();
-
         /// <summary>Spawns Bonemass <paramref name="distance"/> m in front of the player and hits it below the split threshold.</summary>
         private Character SplitBoss(float distance = 10f)
         {

@@ -11,17 +11,6 @@ namespace BossAdd.Tests
     [Collection("game")]
     public class EikthyrElderTests : WorldTest
     {
-        /// <summary>Runs frames until <paramref name="done"/> holds or <paramref name="seconds"/> pass; returns whether it held.</summary>
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds; t += 0.02f)
-            {
-                if (done()) return true;
-                EngineLoop.Step(0.02f);
-            }
-            return done();
-        }
-
         /// <summary>Runs frames and returns the highest the player's feet got.</summary>
         private float MaxHeight(float seconds, Action eachFrame = null)
         {

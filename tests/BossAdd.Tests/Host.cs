@@ -85,6 +85,20 @@ namespace BossAdd.Tests
             Player = GameWorld.Start();
         }
 
+        /// <summary>Runs frames until <paramref name="done"/> holds or <paramref name="seconds"/> pass; returns whether it held.</summary>
+        protected static bool RunUntil(Func<bool> done, float seconds, Action eachFrame = null)
+        {
+            for (float t = 0f; t < seconds; t += 0.02f)
+            {
+                if (done()) return true;
+                eachFrame?.Invoke();
+                EngineLoop.Step(0.02f);
+            }
+            return done();
+        }
+
+        protected static ZDO Zdo(Character c) => c.GetComponent<ZNetView>().GetZDO();
+
         /// <summary>Sets a setting for this test only.</summary>
         protected void Set<T>(ConfigEntry<T> entry, T value)
         {

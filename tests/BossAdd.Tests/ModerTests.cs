@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using bossadd;
 using UnityEngine;
@@ -17,12 +16,6 @@ namespace BossAdd.Tests
             Set(BossSummonConfig.All["Dragon"].SpecialSummonEnabled, false);
             Player.SetMaxHealth(1000000f);
             return Host.Spawn("Dragon", new Vector3(0f, 0f, z));
-        }
-
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.02f) Host.Run(0.02f);
-            return done();
         }
 
         private static int Count(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>().Count(g => g.name == name);
@@ -203,7 +196,6 @@ namespace BossAdd.Tests
             Host.Run(3f);
             Assert.Equal(0, Hits(before, 500f));
         }
-
 
         [Fact]
         public void D5_IceShardLosesItsEikthyrSpawnAndImpactComponent()

@@ -200,7 +200,7 @@ namespace BossAdd.Tests
                 Assert.Contains("0.5", Terminal.RunCommand("bossadd_slaptempo 0.5"));
                 Attack(queen, "attack_slash");
                 Host.Run(0.1f);
-                Assert.Equal(0.5f, queen.GetComponent<ZNetView>().GetZDO().GetFloat("bossadd_queen_slaptempo_m", 1f));
+                Assert.Equal(0.5f, Zdo(queen).GetFloat("bossadd_queen_slaptempo_m", 1f));
                 Assert.Equal(0.5f, queen.GetComponentInChildren<Animator>().speed, 2);
                 Assert.Contains("0보다 큰", Terminal.RunCommand("bossadd_slaptempo 0"));
                 Assert.Contains("0보다 큰", Terminal.RunCommand("bossadd_slaptempo fast"));
@@ -215,7 +215,7 @@ namespace BossAdd.Tests
             Host.Run(5f);
             Attack(queen, "attack_slash");
             Host.Run(0.1f);
-            float rolled = queen.GetComponent<ZNetView>().GetZDO().GetFloat("bossadd_queen_slaptempo_m", -1f);
+            float rolled = Zdo(queen).GetFloat("bossadd_queen_slaptempo_m", -1f);
             Assert.Contains(rolled, new[] { 0.5f, 1f, 1.5f, 2f });
         }
 

@@ -11,18 +11,6 @@ namespace BossAdd.Tests
     [Collection("game")]
     public class YagluthTests : WorldTest
     {
-        /// <summary>Runs frames until <paramref name="done"/> holds or <paramref name="seconds"/> pass; returns whether it held.</summary>
-        private static bool RunUntil(Func<bool> done, float seconds, Action eachFrame = null)
-        {
-            for (float t = 0f; t < seconds; t += 0.02f)
-            {
-                if (done()) return true;
-                eachFrame?.Invoke();
-                EngineLoop.Step(0.02f);
-            }
-            return done();
-        }
-
         private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
 
         private static List<T> Live<T>(string prefab) where T : Component =>
@@ -194,8 +182,6 @@ namespace BossAdd.Tests
             Assert.Equal(5f, blocker.GetHealth());
             Assert.True(Host.Logged("구르기 회피 성공") && Host.Logged("점프 회피 성공") && Host.Logged("클린 블록으로 무효화된 저주 상태이상 복원"));
         }
-
-        private static ZDO Zdo(Character c) => c.GetComponent<ZNetView>().GetZDO();
 
         private static bool Taunted(Character boss) => Zdo(boss).GetBool("bossadd_yagluth_forcedpattern_triggered");
 
