@@ -471,6 +471,14 @@ namespace bossadd
             // 로컬 플레이어
             if (target == Player.m_localPlayer)
                 s_forceJumpMethod?.Invoke(target, new object[] { velocity, true });
+            else
+            {
+                // 피어 목록에 없는 리모트 플레이어 — ZDO 소유자에게 전송
+                ZDO targetZdo = ZDOMan.instance?.GetZDO(targetId);
+                long ownerUid = targetZdo != null ? targetZdo.GetOwner() : 0L;
+                if (ownerUid != 0L)
+                    ZRoutedRpc.instance.InvokeRoutedRPC(ownerUid, RpcForceJump, new object[] { velocity });
+            }
         }
 
         #endregion
