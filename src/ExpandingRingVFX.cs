@@ -65,6 +65,8 @@ namespace bossadd
         private float _duration;
         private float _elapsed;
         private Vector3[] _points;
+        private Material _glowMaterial;
+        private Material _coreMaterial;
 
         public void Init(float maxRadius, Color color, float duration, float startRadius = 0f,
             float raycastHeightAbove = DefaultRaycastHeightAbove,
@@ -83,6 +85,8 @@ namespace bossadd
             // 중심 라인은 폭 0.18/원래 색
             _glow = CreateRing(new Color(color.r, color.g, color.b, color.a * 0.35f), 0.9f);
             _core = CreateRing(color, 0.18f);
+            _glowMaterial = _glow.sharedMaterial;
+            _coreMaterial = _core.sharedMaterial;
 
             // Points are computed and applied here so the first rendered frame already shows the
             // start radius instead of empty positions.
@@ -149,6 +153,12 @@ namespace bossadd
             // 이미 파괴된 LineRenderer(씬 전환 등)는 건너뜀.
             if (lr == null) return;
             lr.SetPositions(_points);
+        }
+
+        private void OnDestroy()
+        {
+            if (_glowMaterial != null) Destroy(_glowMaterial);
+            if (_coreMaterial != null) Destroy(_coreMaterial);
         }
 
         private float _raycastHeightAbove = DefaultRaycastHeightAbove;
