@@ -143,9 +143,9 @@ namespace bossadd.Patches
                     {
                         var ps = particles[pi];
                         var main = ps.main;
-                        // Alpha is forced to 0 in the start colour, so only the RGB of the variant
-                        // colour is taken.
-                        main.startColor = new ParticleSystem.MinMaxGradient(new Color(c.r, c.g, c.b, 0f));
+                        // The start colour takes the RGB of the variant colour and keeps the
+                        // faint alpha that MonsterDB.ApplyTint gave the variant prefab.
+                        main.startColor = new ParticleSystem.MinMaxGradient(new Color(c.r, c.g, c.b, main.startColor.color.a));
                     }
                 }
 
