@@ -46,9 +46,9 @@ namespace bossadd.Patches {
         return;
       }
 
-      // If the effect is already assigned, leave the shared data alone so the chance and dodge
+      // If any effect is already assigned, leave the shared data alone so the chance and dodge
       // flags are not written again.
-      if (shared.m_attackStatusEffect == effect) {
+      if (shared.m_attackStatusEffect != null) {
         return;
       }
       shared.m_attackStatusEffect = effect;
