@@ -124,7 +124,7 @@ namespace bossadd.Patches
                 float pct = (c.GetHealth() / max) * 100f;
 
                 // 체력 조건
-                if (pct > YagluthConfig.ForcedPatternHPThreshold.Value) continue;
+                if (c.GetHealth() > max * (YagluthConfig.ForcedPatternHPThreshold.Value / 100f)) continue;
 
                 int id = c.gameObject.GetInstanceID();
                 if (!s_pendingSince.ContainsKey(id))
