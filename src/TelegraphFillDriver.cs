@@ -41,6 +41,7 @@ namespace bossadd
         private float _duration;
         private float _elapsed;
         private MeshRenderer _renderer;
+        private Material _material;
 
         /// <summary>렌더러가 있고 활성이며 gameObject.activeInHierarchy인지 여부.</summary>
         public bool FillRendererEnabled => _renderer != null && _renderer.enabled && gameObject.activeInHierarchy;
@@ -66,6 +67,7 @@ namespace bossadd
             var mr = gameObject.AddComponent<MeshRenderer>();
             // Each marker creates its own material instance here rather than sharing one.
             mr.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+            _material = mr.sharedMaterial;
             mr.shadowCastingMode = ShadowCastingMode.Off;
             mr.receiveShadows = false;
             _renderer = mr;
@@ -96,6 +98,11 @@ namespace bossadd
             // reuse a reference to it.
             if (_elapsed >= _duration)
                 Object.Destroy(gameObject);
+        }
+
+        private void OnDestroy()
+        {
+            if (_material != null) Object.Destroy(_material);
         }
 
         private static Vector3 SnapToGround(Vector3 pos)
