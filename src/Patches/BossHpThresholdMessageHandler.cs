@@ -81,7 +81,7 @@ namespace bossadd.Patches
                     float hpPct = character.GetHealth() / max * 100f;
                     // Fires when health is at or below the threshold. For example, with threshold
                     // 50, 50.0% fires but 50.1% does not.
-                    if (hpPct > threshold) continue;
+                    if (character.GetHealth() > max * (threshold / 100f)) continue;
 
                     // Only the owner writes the flag. It is pushed at once so other clients see it
                     // quickly.

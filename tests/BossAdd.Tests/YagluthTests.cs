@@ -200,6 +200,17 @@ namespace BossAdd.Tests
         }
 
         [Fact]
+        public void Y4_HealthHeldAtAThirtyPercentFloorStillTauntsAndTellsTheThreshold()
+        {
+            Set(YagluthConfig.ForcedPatternHPThreshold, 30f);
+            Set(YagluthConfig.ForcedPatternHPThresholdMessage, "Yagluth at 30%");
+            Humanoid boss = Boss(10f, 1f);
+            Assert.Equal(3000f, boss.GetHealth());
+            Assert.True(RunUntil(() => Taunted(boss), 10f), "taunt never confirmed");
+            Assert.True(RunUntil(() => Host.Shown.Contains("Yagluth at 30%"), 2f), "threshold message not shown");
+        }
+
+        [Fact]
         public void Y4_NoFloorWhenSwitchedOffAndForcedTauntIgnoresStagger()
         {
             Set(YagluthConfig.ForcedPatternEnabled, false);
