@@ -13,7 +13,7 @@ namespace bossadd
         private static GameObject s_templateHolder;
 
         private static readonly FieldInfo s_namedPrefabsField = AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs");
-        private static readonly GameObject[] s_variants = new GameObject[5];
+        private static readonly GameObject[] s_variants = new GameObject[MiniBonemassVariants.Count];
         private static readonly Dictionary<GameObject, GameObject> s_weaponCloneCache = new Dictionary<GameObject, GameObject>();
         private static bool s_itemsLogged = false;
         private static readonly FieldInfo s_attackRangeField = AccessTools.Field(typeof(Attack), "m_attackRange");
@@ -37,7 +37,7 @@ namespace bossadd
                 Plugin.Log.LogError("[MonsterDB] m_namedPrefabs 접근 실패");
                 return;
             }
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MiniBonemassVariants.Count; i++)
             {
                 RegisterVariant(__instance, namedPrefabs, i);
             }

@@ -57,7 +57,7 @@ namespace bossadd.Patches
             BonemassSplitState.SetTriggered(__instance);
             // The tracker is told to expect five minis before any spawn; each failed spawn below
             // calls OnMiniDied so the count can still close.
-            MiniBonemassKillTracker.OnSplitFired(__instance, 5);
+            MiniBonemassKillTracker.OnSplitFired(__instance, MiniBonemassVariants.Count);
             Plugin.Log.LogInfo($"[Bonemass:분열] HP {hpPercent:F1}% → 5색 MiniBonemass 소환 발동!");
             Plugin.Instance.StartCoroutine(SpawnAllVariants(__instance));
         }
@@ -91,7 +91,7 @@ namespace bossadd.Patches
 
             Vector3 center = boss.transform.position;
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MiniBonemassVariants.Count; i++)
             {
                 // 혹시 코루틴 도중 본체가 죽으면 남은 미니 소환을 취소
                 if (boss == null || boss.IsDead()) yield break;
@@ -108,7 +108,7 @@ namespace bossadd.Patches
 
                 // Five spawns sit 72° apart on a 5 m ring around where the boss stood when the
                 // split fired, not where it is later.
-                float angle = (360f / 5) * i;
+                float angle = (360f / MiniBonemassVariants.Count) * i;
                 float radians = angle * Mathf.Deg2Rad;
                 Vector3 offset = new Vector3(Mathf.Sin(radians) * 5f, 0.5f, Mathf.Cos(radians) * 5f);
                 Vector3 spawnPos = center + offset;
@@ -133,7 +133,7 @@ namespace bossadd.Patches
                 ZDO miniZdo = mini.GetComponent<ZNetView>()?.GetZDO();
                 // The parent link is stored on the mini's ZDO, so it stays with the networked
                 // object instead of a local reference.
-                if (miniZdo != null) miniZdo.Set("bossadd_bm_parent_zdoid", boss.GetZDOID());
+                if (miniZdo != null) miniZdo.Set(BonemassSplitState.K_PARENT_ZDOID, boss.GetZDOID());
 
                 // 소환 직후 파티클 색상 강제 교체.
                 {
@@ -295,8 +295,8 @@ namespace bossadd.Patches
             string sourceName = BonemassConfig.ProjectileStickySourceEffect.Value;
             if (string.IsNullOrEmpty(sourceName)) return;
 
-            StatusEffect sentinel = __instance.GetStatusEffect(sourceName.GetStableHashCode());
-            if (sentinel == null)
+            StatusEffect sourceEffect = __instance.GetStatusEffect(sourceName.GetStableHashCode());
+            if (sourceEffect == null)
             {
                 // ZNetScene이 아직 없으면 로드 전 단계로 보고 경고 없이 넘어간다.
                 if (ZNetScene.instance == null) return;
@@ -306,7 +306,7 @@ namespace bossadd.Patches
 
             // The source effect is cloned rather than edited, so the original in ObjectDB keeps
             // its own name, duration and visuals.
-            StatusEffect seEffect = Object.Instantiate(sentinel);
+            StatusEffect seEffect = Object.Instantiate(sourceEffect);
             seEffect.name = "MiniBonemassOoze";
             Object.DontDestroyOnLoad(seEffect);
             // The cached hash must be zeroed, or NameHash() would keep returning the source
@@ -663,8 +663,8 @@ namespace bossadd.Patches
             if (owner == null || collider == null) return true;
             if (Utils.GetPrefabName(owner.gameObject) != "Bonemass") return true;
 
-            Character? ownerChar = collider.GetComponentInParent<Character>();
-            if (ownerChar == owner)
+            Character? hitChar = collider.GetComponentInParent<Character>();
+            if (hitChar == owner)
             {
                 int instanceId = __instance.gameObject.GetInstanceID();
                 if (BonemassProjectileLaunchTracker.IsWithinGrace(instanceId, __instance.transform.position))

@@ -124,12 +124,12 @@ namespace bossadd.Patches
             int living = Mathf.Max(0, zdo.GetInt(K_LIVING, 0) - 1);
             // The order index advances on every mini death, even a correct one, and is capped at
             // 5, which means all five are done.
-            int order = Mathf.Min(zdo.GetInt(K_ORDER, 0) + 1, 5);
+            int order = Mathf.Min(zdo.GetInt(K_ORDER, 0) + 1, MiniBonemassVariants.Count);
             zdo.Set(K_LIVING, living);
             zdo.Set(K_ORDER, order);
             ZDOMan.instance?.ForceSendZDO(boss.GetZDOID());
 
-            string nextName = order < 5 ? MiniBonemassVariants.KoreanNames[order] : "없음 (완료)";
+            string nextName = order < MiniBonemassVariants.Count ? MiniBonemassVariants.KoreanNames[order] : "없음 (완료)";
             Plugin.Log.LogInfo($"[Bonemass:처치조건] 미니 사망 확정 — 잔여 {living}마리 / 다음: {nextName}");
         }
 
@@ -190,7 +190,7 @@ namespace bossadd.Patches
             int idx = CurrentOrder;
             // An index of 5 or more means the sequence is finished, and any remaining kill is
             // allowed.
-            if (idx >= 5) return true;
+            if (idx >= MiniBonemassVariants.Count) return true;
             return prefabName == MiniBonemassVariants.Names[idx];
         }
 
@@ -252,17 +252,17 @@ namespace bossadd.Patches
             __instance.SetHealth(__instance.GetMaxHealth() * SelfSaveHealthRatio);
 
             Vector3? bossPos = null;
-            float healAmount = MiniBonemassKillTracker.WrongOrderHealPercent;
+            float healPercent = MiniBonemassKillTracker.WrongOrderHealPercent;
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == null || c.IsDead()) continue;
                 if (Utils.GetPrefabName(c.gameObject) != "Bonemass") continue;
                 bossPos = c.transform.position;
-                if (healAmount > 0f)
+                if (healPercent > 0f)
                 {
                     // The heal is a percent of the boss's max health. Example: 20 with a max of
                     // 5000 heals 1000.
-                    float amount = c.GetMaxHealth() * (healAmount / 100f);
+                    float amount = c.GetMaxHealth() * (healPercent / 100f);
                     c.Heal(amount, true);
                 }
                 // Only the first living Bonemass is healed.
@@ -273,7 +273,7 @@ namespace bossadd.Patches
             BossVFXManager.PlayGlobalScaled(BonemassConfig.MiniSaveVFX.Value, bossPos ?? __instance.transform.position, 3f, BonemassConfig.MiniSaveVFXScale.Value);
             BossMessageQueue.Show(BonemassConfig.MiniSaveMessage.Value);
             Plugin.Log.LogInfo($"[Bonemass:순서조건] '{prefabName}' 순서 불일치 상태로 치명타 → 구조됨 " +
-                              $"(자기 체력 {SelfSaveHealthRatio:P0}로 회복, 본체 최대체력의 {healAmount:F0}% 회복)");
+                              $"(자기 체력 {SelfSaveHealthRatio:P0}로 회복, 본체 최대체력의 {healPercent:F0}% 회복)");
         }
     }
 
@@ -523,8 +523,7 @@ namespace bossadd.Patches
             // so losing the flag alone cannot reopen the boss to death.
             bool zdoSaysTriggered = zdo != null && zdo.GetBool(KEY, false);
             bool miniLiving = HasLivingMinisFromThisBoss(boss);
-            bool result = zdoSaysTriggered || miniLiving;
-            return result;
+            return zdoSaysTriggered || miniLiving;
         }
 
         public static void SetTriggered(Character boss)
