@@ -133,7 +133,7 @@ namespace bossadd
                 Describe("Queen.Undermine.CameraShakeStrength", Range(0f, 20f), 7730));
             UndermineBurstSFX = cfg.Bind(Section, "(Undermine) BurstSFX", "sfx_gdking_stomp",
                 Describe("Queen.Undermine.BurstSFX", null, 7720));
-            UndermineTelegraphColor = cfg.Bind(Section, "(Undermine) TelegraphColor", "#FF2A2A",
+            UndermineTelegraphColor = cfg.Bind(Section, "(Undermine) TelegraphColor", GroundTelegraph.DefaultTelegraphColor,
                 Describe("Queen.Undermine.TelegraphColor", null, 7710));
 
             // Acid pool

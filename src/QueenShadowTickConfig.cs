@@ -95,7 +95,7 @@ namespace bossadd
                 true,
                 new ConfigDescription(LocalizationManager.Desc("Queen.ShadowTick.ForcedRoarVanillaSummon"), null,
                     new ConfigurationManagerAttributes { Order = 7990 }));
-            // 저장값이 false이면 사용자 요청에 따라 true로 1회성 변경한다.
+            // 저장값이 false이면 true로 1회성 변경한다.
             ConfigMigration.RunOnce(cfg, "The Queen", "ShadowTick.ForcedRoarVanillaSummon.v67.FalseToTrue", () =>
             {
                 // The migration key names this one-time change. Reusing or renaming the key

@@ -173,9 +173,8 @@ namespace bossadd.Patches
 
             Bounds? visualBounds = null;
             int partCount = 0;
-            foreach (var itMeshFilter in sourcePrefab.GetComponentsInChildren<MeshFilter>(true))
+            foreach (MeshFilter mf in sourcePrefab.GetComponentsInChildren<MeshFilter>(true))
             {
-                MeshFilter mf = itMeshFilter;
                 MeshRenderer mr = mf.GetComponent<MeshRenderer>();
                 if (mr == null || mf.sharedMesh == null)
                     continue;
@@ -390,7 +389,7 @@ namespace bossadd.Patches
                     QueenHiveState.MarkHiveMonsterNest(spawned.gameObject, nestId);
                     // Birth time is recorded in network time rather than Time.time, so every
                     // client reads the same age.
-                    if (QueenHiveConfig.BroodMorphEnabled.Value && spawnName == "SeekerBrood")
+                    if (QueenHiveConfig.BroodMorphEnabled.Value && spawnName == QueenBroodMorph.LarvaPrefab)
                         QueenHiveState.SetBroodBirthTime(spawned, (long)ZNet.instance.GetTimeSeconds());
                 }
                 // currentCount is the value from before this round and does not count monsters

@@ -35,7 +35,7 @@ namespace bossadd.Patches
             if (!s_registered) RegisterRpc();
             if (!s_registered) return;
             // Target 0 broadcasts to every peer, including the sender.
-            ZRoutedRpc.instance.InvokeRoutedRPC(0, Rpc, pos, range, strength);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, pos, range, strength);
         }
 
         public static void ResetForSceneUnload()

@@ -126,9 +126,9 @@ namespace bossadd.Patches
                 tick.SetLevel(1);
                 // Max health equals the configured hit count, kept at least 1. With HitsToDie=3
                 // the minion has 3 HP at level 1.
-                var hpValueOverTickStat = Mathf.Max(1, QueenShadowTickConfig.HitsToDie.Value);
-                tick.SetMaxHealth(hpValueOverTickStat);
-                tick.SetHealth(hpValueOverTickStat);
+                var health = Mathf.Max(1, QueenShadowTickConfig.HitsToDie.Value);
+                tick.SetMaxHealth(health);
+                tick.SetHealth(health);
                 BossSummonHelper.ClearDrops(obj); // 소환체가 드롭 남기지 않게.
                 // This tags the minion with the queen id and bracket; the death cascade later
                 // finds her minions through this tag.

@@ -180,7 +180,7 @@ internal static class QueenShadowTickAttach
                 // The timer restarts when damage is sent. Because attach sets it to the attach
                 // time, the first damage comes one interval after attaching.
                 state.LastDamageTime = now;
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(ApplyFixedDamageRoutine(tick, target));
+                Plugin.Instance.StartCoroutine(ApplyFixedDamageRoutine(tick, target));
             }
         }
 
@@ -279,7 +279,7 @@ internal static class QueenShadowTickAttach
                 // Custom tracking starts only when vanilla TryAttach succeeded.
                 if (!__result || !QueenShadowTickConfig.Enabled.Value) return;
                 Character attacker = s_attackCharacterField?.GetValue(__instance) as Character;
-                if (attacker == null || Utils.GetPrefabName(attacker.gameObject) != "SeekerQueen_ShadowTick") return;
+                if (attacker == null || Utils.GetPrefabName(attacker.gameObject) != QueenShadowTickPrefab.PrefabName) return;
 
                 if (!(hitCharacter is Player))
                 {
@@ -318,7 +318,7 @@ internal static class QueenShadowTickAttach
             {
                 if (!__result || a == null) return;
                 if (!QueenShadowTickConfig.Enabled.Value) return;
-                if (Utils.GetPrefabName(a.gameObject) != "SeekerQueen_ShadowTick") return;
+                if (Utils.GetPrefabName(a.gameObject) != QueenShadowTickPrefab.PrefabName) return;
                 if (b is Player) return;  // 플레이어만 대상으로
                 // Only for this prefab as the attacker a: any non-player b is reported as not an
                 // enemy.
@@ -352,7 +352,7 @@ internal static class QueenShadowTickOwnAttackNullifyPatch
             // the entry, so one HitData object is let through only once.
             if (!hit.HaveAttacker()) return;
             Character attacker = hit.GetAttacker();
-            if (attacker == null || Utils.GetPrefabName(attacker.gameObject) != "SeekerQueen_ShadowTick") return;
+            if (attacker == null || Utils.GetPrefabName(attacker.gameObject) != QueenShadowTickPrefab.PrefabName) return;
 
             // default zeroes every damage type at once.
             hit.m_damage = default;   // 모든 타입 피해 0
@@ -381,7 +381,7 @@ internal static class QueenShadowTickIncomingPatch
         try
         {
             if (hit == null) return;
-            if (Utils.GetPrefabName(__instance.gameObject) != "SeekerQueen_ShadowTick") return;
+            if (Utils.GetPrefabName(__instance.gameObject) != QueenShadowTickPrefab.PrefabName) return;
             // Runs on every hit the tick takes, before ApplyDamage uses the push force.
             hit.m_pushForce = 0f;
         }
@@ -397,7 +397,7 @@ internal static class QueenShadowTickIncomingPatch
         try
         {
             if (hit == null || __instance.IsDead()) return;
-            if (Utils.GetPrefabName(__instance.gameObject) != "SeekerQueen_ShadowTick") return;
+            if (Utils.GetPrefabName(__instance.gameObject) != QueenShadowTickPrefab.PrefabName) return;
             ZDO zdo = __instance.GetComponent<ZNetView>()?.GetZDO();
             if (zdo == null) return;
             if (zdo.GetBool(K_Dying, false)) return;   // 강제 사망 경로 진행 중 재진입 방지
@@ -431,7 +431,7 @@ internal static class QueenShadowTickIncomingPatch
             // 처치 — dying 표식을 세워 재진입을 막고 다음 프레임에 죽입니다.
             zdo.Set(K_Dying, true);
             DevLog.Info($"[그림자진드기] 처치 — {hitCount}/{hitsToDie}회(직접 {directHits}, 지속피해 {dotHits}), 마지막 피해 {totalDamage:F1}.");
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(KillNextFrame(__instance));
+            Plugin.Instance.StartCoroutine(KillNextFrame(__instance));
         }
         catch (Exception e)
         {
@@ -565,7 +565,7 @@ internal static class QueenShadowTickState
         foreach (Character c in Character.GetAllCharacters())
         {
             if (c == null || c.IsDead() || c.IsPlayer()) continue;
-            if (Utils.GetPrefabName(c.gameObject) != "SeekerQueen_ShadowTick") continue;
+            if (Utils.GetPrefabName(c.gameObject) != QueenShadowTickPrefab.PrefabName) continue;
             if (GetTickOwnerQueen(c) != queenId) continue;
             int bracket = GetTickBracket(c);
             // Ticks with no recorded bracket (-1) are not counted. Several ticks sharing a bracket
@@ -585,7 +585,7 @@ internal static class QueenShadowTickState
         foreach (Character c in new List<Character>(Character.GetAllCharacters()))
         {
             if (c == null || c.IsDead() || c.IsPlayer()) continue;
-            if (Utils.GetPrefabName(c.gameObject) != "SeekerQueen_ShadowTick") continue;
+            if (Utils.GetPrefabName(c.gameObject) != QueenShadowTickPrefab.PrefabName) continue;
             if (GetTickOwnerQueen(c) != queenId) continue;
             ticks.Add(c);
         }

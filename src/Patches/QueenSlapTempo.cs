@@ -342,8 +342,8 @@ namespace bossadd.Patches
                     float window = Mathf.Max(0f, QueenSlapTempoConfig.StrikeWindow.Value);
                     // Example: strike at 1.2 s with a 0.3 s window gives a strike phase from 0.9
                     // s; before that, the wind-up multiplier is used.
-                    float windWindowStart = Mathf.Max(0f, strikeTime - window);
-                    if (realElapsed >= windWindowStart)
+                    float strikeWindowStart = Mathf.Max(0f, strikeTime - window);
+                    if (realElapsed >= strikeWindowStart)
                     {
                         applyMultiplier = QueenSlapTempoConfig.StrikeSpeed.Value;
                         appliedSegmentLabel = "내려치기";
@@ -378,10 +378,10 @@ namespace bossadd.Patches
                 if (appliedSegmentLabel == "들어올리기" && !alreadyLogged)
                 {
                     float windowGuard = Mathf.Max(0f, QueenSlapTempoConfig.StrikeWindow.Value);
-                    float windWindowStartGuard = Mathf.Max(0f, strikeTime - windowGuard);
+                    float strikeWindowStartGuard = Mathf.Max(0f, strikeTime - windowGuard);
                     // Logs once per swing, halfway to the strike phase, so the speed has already
                     // been set on an earlier frame.
-                    if (windWindowStartGuard > 0.0001f && realElapsed >= windWindowStartGuard * 0.5f)
+                    if (strikeWindowStartGuard > 0.0001f && realElapsed >= strikeWindowStartGuard * 0.5f)
                     {
                         s_midSwingLogged[queen] = true;
                         DevLog.Info($"[퀸휘두르기:진단] 동작={animName}, 구간={appliedSegmentLabel}, animator.speed(적용 전)={beforeSpeed:F3} → (적용 후)={effectiveClipSpeed:F3}" +

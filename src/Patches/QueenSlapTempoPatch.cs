@@ -14,10 +14,10 @@ namespace bossadd.Patches {
         public static void Postfix(Attack __instance) {
             try {
                 if (!QueenSlapTempoConfig.Enabled.Value) return;
-                if (__instance.m_attackAnimation != "attack_slash") return;
+                if (__instance.m_attackAnimation != QueenSlapTempo.SlapAnim) return;
 
                 Character owner = s_charField?.GetValue(__instance) as Character;
-                if (owner == null || Utils.GetPrefabName(owner.gameObject) != "SeekerQueen") return;
+                if (owner == null || Utils.GetPrefabName(owner.gameObject) != QueenSlapTempo.QueenPrefab) return;
                 if (!owner.IsOwner()) return;
 
                 Animator animator = owner.GetComponentInChildren<Animator>();
@@ -71,7 +71,7 @@ namespace bossadd.Patches {
                 float individualMultiplier = 1f;
                 ZDO zdo = owner.GetComponent<ZNetView>()?.GetZDO();
                 if (zdo != null) {
-                    individualMultiplier = zdo.GetFloat("bossadd_queen_slaptempo_m", 1f);
+                    individualMultiplier = zdo.GetFloat(QueenSlapTempo.ZdoKeyM, 1f);
                 }
 
                 float realElapsed = QueenSlapTempo.GetRealElapsedSinceSwingStart(owner);
@@ -83,20 +83,20 @@ namespace bossadd.Patches {
                 float priorLength = Mathf.Max(0f, strikeTime - clampedWindow);
                 // Floors of 0.01 keep the divisions below from producing infinity on zero or
                 // negative config values.
-                float priorSpeed = Mathf.Max(0.01f, QueenSlapTempoConfig.StrikeSpeed.Value);
+                float strikeSpeed = Mathf.Max(0.01f, QueenSlapTempoConfig.StrikeSpeed.Value);
                 float bossStatMultiplier = Mathf.Max(0.01f, QueenSlapTempo.GetBossStatAttackSpeedMultiplier());
 
-                // Lift time is priorLength / individual, strike time is the rest / priorSpeed, and
+                // Lift time is priorLength / individual, strike time is the rest / strikeSpeed, and
                 // both are divided by the boss stat multiplier. For example, strikeTime 1.0,
                 // window 0.2, individual 2, speed 1 and stat 1 give 0.4 + 0.2 = 0.6s. A multiplier
                 // at or below 0.0001 drops the lift phase entirely.
                 float computedSeconds =
                     (((individualMultiplier > 0.0001f ? priorLength / individualMultiplier : 0f)
-                      + (strikeTime - priorLength) / priorSpeed)
+                      + (strikeTime - priorLength) / strikeSpeed)
                      / bossStatMultiplier);
 
                 DevLog.Info(
-                    $"[퀸휘두르기] {modeText}동작={animName}, 들어올리기 x{individualMultiplier:F2}, 내려치기 x{priorSpeed:F2}, "
+                    $"[퀸휘두르기] {modeText}동작={animName}, 들어올리기 x{individualMultiplier:F2}, 내려치기 x{strikeSpeed:F2}, "
                     + $"BossStat배율x{bossStatMultiplier:F2}, 시작→타격 원래 {strikeTime:F2}s → 실제 {realText} (계산 {computedSeconds:F2}s).");
             } catch (Exception ex) {
                 Plugin.Log.LogError($"[BossAdd:피해경로 안전망] QueenSlapTempoTriggerPatch.Postfix — {ex}");

@@ -299,11 +299,11 @@ internal static class QueenThornFrenzy
         return false;
     }
 
-    private static bool TrySnapToGround(Vector3 posXZ, float fallbackY, out Vector3 ground)
+    private static bool TrySnapToGround(Vector3 posXZ, float feetY, out Vector3 ground)
     {
         // The ray starts 1.5 above the player's feet and reaches 4 down, so only ground from about
         // 1.5 above to 2.5 below the feet is found. A point on a cliff below that is rejected.
-        var skyStart = new Vector3(posXZ.x, fallbackY + GroundRaycastHeightAbove, posXZ.z);
+        var skyStart = new Vector3(posXZ.x, feetY + GroundRaycastHeightAbove, posXZ.z);
         if (Physics.Raycast(skyStart, Vector3.down, out RaycastHit hit, GroundRaycastMaxDistance, s_groundMask))
         {
             ground = hit.point;
@@ -379,7 +379,7 @@ internal static class QueenThornFrenzy
         float damage = QueenThornFrenzyConfig.Damage.Value;
         SimpleDamageType damageType = QueenThornFrenzyConfig.DamageType.Value;
         float knockbackDistance = Mathf.Max(0f, QueenThornFrenzyConfig.KnockbackDistance.Value);
-        float equipSlowMultiplier = Mathf.Max(0f, QueenThornFrenzyConfig.StaggerMultiplier.Value);
+        float staggerMultiplier = Mathf.Max(0f, QueenThornFrenzyConfig.StaggerMultiplier.Value);
         float hitCooldown = Mathf.Max(0f, QueenThornFrenzyConfig.HitCooldown.Value);
         // Status effect that marks the hit for `QueenThornFrenzyJumpDodgePatch`; looked up once per spike.
         StatusEffect? pierceFoot = QueenThornFrenzyPierceFootStatusEffectSetup.Instance;
@@ -439,7 +439,7 @@ internal static class QueenThornFrenzy
             hit.m_pushForce = push;
             hit.m_point = target.transform.position;
             hit.m_dir = direction;
-            hit.m_staggerMultiplier = equipSlowMultiplier;
+            hit.m_staggerMultiplier = staggerMultiplier;
             // This hash is the only marker QueenThornFrenzyJumpDodgePatch uses to spot thorn hits.
             // Without the effect, jumping dodges nothing.
             if (pierceFoot != null) hit.m_statusEffectHash = pierceFoot.NameHash();
