@@ -157,16 +157,16 @@ namespace bossadd.Patches
                     // 0.25 s at a 0.1 s interval gives floor(2.5) + 1 = 3, capped at target.
                     int want = Mathf.Min(target, Mathf.FloorToInt(elapsed / r.NewInterval) + 1);
 
-                    int fired2 = 0;
+                    int firedThisFrame = 0;
                     try
                     {
                         // At most MaxCatchUpPerFrame shots per frame. Any remaining shortfall is
                         // fired on later frames.
-                        while (fired < want && fired < target && fired2 < MaxCatchUpPerFrame)
+                        while (fired < want && fired < target && firedThisFrame < MaxCatchUpPerFrame)
                         {
                             s_fireBurstDelegate(__instance);
                             fired++;
-                            fired2++;
+                            firedThisFrame++;
                         }
                     }
                     catch (Exception e)
@@ -185,11 +185,11 @@ namespace bossadd.Patches
 
                     // The local count is written back, so the completion check below and
                     // m_projectileBurstsFired agree.
-                    if (fired2 > 0)
+                    if (firedThisFrame > 0)
                     {
                         s_burstsFiredField.SetValue(__instance, fired);
                         r.TotalCatchUpEvents++;
-                        r.TotalCatchUpShots += fired2;
+                        r.TotalCatchUpShots += firedThisFrame;
                     }
                 }
 

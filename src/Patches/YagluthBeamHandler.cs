@@ -42,7 +42,7 @@ namespace bossadd.Patches
             foreach (KeyValuePair<int, Session> kv in s_sessions)
             {
                 Session s = kv.Value;
-                Character entry = s.Dragon;
+                Character entry = s.Boss;
 
                 string endReason = null;
                 if (entry == null)
@@ -68,10 +68,10 @@ namespace bossadd.Patches
                     s_sessions.Remove(id);
         }
 
-        public static void TryEndSessionNow(Character dragon, string reason)
+        public static void TryEndSessionNow(Character boss, string reason)
         {
-            if (dragon == null) return;
-            int id = dragon.gameObject.GetInstanceID();
+            if (boss == null) return;
+            int id = boss.gameObject.GetInstanceID();
             if (!s_sessions.TryGetValue(id, out Session s)) return;
             FinishSession(s, reason);
             s_sessions.Remove(id);
@@ -80,40 +80,40 @@ namespace bossadd.Patches
         private static void FinishSession(Session session, string reason)
         {
             // 원래 회전 복원.
-            if (session.Dragon != null)
-                session.Dragon.transform.rotation = session.OriginalRotation;
+            if (session.Boss != null)
+                session.Boss.transform.rotation = session.OriginalRotation;
             Plugin.Log.LogInfo($"[GoblinKing:빔] 세션 종료 — 사유={reason}");
         }
 
-        public static void StartSession(Character dragon, float vanillaTotalFireTime)
+        public static void StartSession(Character boss, float vanillaTotalFireTime)
         {
             // Only the owner rotates the transform; other clients receive the synced rotation.
-            if (!dragon.IsOwner()) return;
+            if (!boss.IsOwner()) return;
 
-            int id = dragon.gameObject.GetInstanceID();
+            int id = boss.gameObject.GetInstanceID();
             // A beam already running on this boss is not restarted or retargeted.
             if (s_sessions.ContainsKey(id)) return;
 
-            Player target = FindClosestPlayer(dragon.transform.position);
+            Player target = FindClosestPlayer(boss.transform.position);
             if (target == null) return;
 
             // 빔 원점: 보스 위치 + 높이 오프셋. 초기 조준은 타겟의 수평 방향.
-            Vector3 origin = dragon.transform.position
+            Vector3 origin = boss.transform.position
                              + Vector3.up * YagluthConfig.BeamHeight.Value;
 
             Vector3 initialDir = target.transform.position - origin;
             initialDir.y = 0f;
             // If the target is directly above or below the origin, the current facing is used.
-            if (initialDir.sqrMagnitude < 0.001f) initialDir = dragon.transform.forward;
+            if (initialDir.sqrMagnitude < 0.001f) initialDir = boss.transform.forward;
             initialDir.Normalize();
 
             s_sessions[id] = new Session
             {
-                Dragon   = dragon,
+                Boss     = boss,
                 Origin   = origin,
                 CurrentAimDir        = initialDir,
                 Target               = target,
-                OriginalRotation     = dragon.transform.rotation,
+                OriginalRotation     = boss.transform.rotation,
                 StartTime            = Time.time,
                 // 바닐라 전체 발사 시간(최소 0.5초) + 여분.
                 SafetyTimeout        = Mathf.Max(0.5f, vanillaTotalFireTime) + SafetyTimeoutBuffer,
@@ -164,7 +164,7 @@ namespace bossadd.Patches
             Vector3 finalDir = Quaternion.AngleAxis(wobbleAngle, Vector3.up)
                                * session.CurrentAimDir;
 
-            session.Dragon.transform.rotation = Quaternion.LookRotation(finalDir, Vector3.up);
+            session.Boss.transform.rotation = Quaternion.LookRotation(finalDir, Vector3.up);
         }
 
         private static Player FindClosestPlayer(Vector3 origin)
@@ -187,7 +187,7 @@ namespace bossadd.Patches
         // ---------------------------------------------------------------
         private sealed class Session
         {
-            public Character Dragon;
+            public Character Boss;
 
             public Vector3 Origin;
 

@@ -34,8 +34,8 @@ namespace bossadd.Patches
 
             // Every language other than "Korean" gets the English text.
             bool isKorean = language == "Korean";
-            string nameKo = isKorean ? "탈력" : "Enervated";
-            string descKo = isKorean
+            string name = isKorean ? "탈력" : "Enervated";
+            string desc = isKorean
                 ? "야글루스의 저주에 맞아 탈력 상태가 되었습니다. 온몸에 힘이 빠져 달리지 못하고 천천히 걸을 수밖에 없습니다."
                 : "Struck by Yagluth's curse, you are enervated. Your strength drains away — you cannot run and can only walk slowly.";
             string startMsg = isKorean
@@ -45,8 +45,8 @@ namespace bossadd.Patches
             // Keys are registered without "$". The status effect fields refer to them with a "$"
             // prefix. Registration repeats on each SetupLanguage, so the text follows language
             // changes.
-            s_addWord.Invoke(__instance, new object[] { YagluthCurseStatusEffectSetup.NameLocKey, nameKo });
-            s_addWord.Invoke(__instance, new object[] { YagluthCurseStatusEffectSetup.TooltipLocKey, descKo });
+            s_addWord.Invoke(__instance, new object[] { YagluthCurseStatusEffectSetup.NameLocKey, name });
+            s_addWord.Invoke(__instance, new object[] { YagluthCurseStatusEffectSetup.TooltipLocKey, desc });
             s_addWord.Invoke(__instance, new object[] { YagluthCurseStatusEffectSetup.StartMessageLocKey, startMsg });
         }
     }

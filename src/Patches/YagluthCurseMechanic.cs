@@ -145,14 +145,14 @@ namespace bossadd.Patches
                 // one. That player can still be hit on the first frame if they are outside the old
                 // edge and inside the new one.
                 float prev = prevDist.TryGetValue(id, out float pv) ? pv : currentDist;
-                // Despite its name, wasInside means the player was beyond the previous edge, that
+                // wasOutside means the player was beyond the previous edge, that
                 // is, outside the ring.
-                bool wasInside = prev > prevRadius;
+                bool wasOutside = prev > prevRadius;
                 bool isInside = currentDist <= currentRadius;
 
                 // Hits only when the edge passed over the player between two frames. A player who
                 // stays outside the edge as it grows is not hit until it reaches them.
-                if (wasInside && isInside)
+                if (wasOutside && isInside)
                 {
                     // Added to resolved before the hit is applied, so a player who dodges or jumps
                     // is also never judged again by this ring.

@@ -157,7 +157,7 @@ namespace bossadd.Patches
                 if (boss == null || boss.IsDead()) continue;
                 if (Utils.GetPrefabName(boss.gameObject) != "GoblinKing") continue;
                 if (!boss.IsOwner()) continue;
-                if (YagluthHeadState.GetPhase(boss) != 1) continue;
+                if (YagluthHeadState.GetPhase(boss) != YagluthHeadState.PhaseActive) continue;
 
                 int id = boss.gameObject.GetInstanceID();
                 int living = YagluthHeadState.GetLivingHeads(boss).Count;
@@ -180,7 +180,7 @@ namespace bossadd.Patches
                 if (Time.time - sinceTime < ZeroHeadsGraceSeconds) continue;
 
                 s_zeroHeadsSince.Remove(id);
-                YagluthHeadState.SetPhase(boss, 2);
+                YagluthHeadState.SetPhase(boss, YagluthHeadState.PhaseResolved);
                 ZDOMan.instance?.ForceSendZDO(boss.GetZDOID());
                 YagluthHeadColorHint.Restore(boss.gameObject);
                 Plugin.Log.LogWarning(
@@ -264,7 +264,7 @@ namespace bossadd.Patches
 
                 if (boss != null)
                 {
-                    YagluthHeadState.SetPhase(boss, 0);
+                    YagluthHeadState.SetPhase(boss, YagluthHeadState.PhaseInactive);
                     ZDOMan.instance?.ForceSendZDO(boss.GetZDOID());
                     YagluthHeadColorHint.Restore(boss.gameObject);
                 }
@@ -273,7 +273,7 @@ namespace bossadd.Patches
 
         private static void SyncVisualHints()
         {
-            Color[] results = null;
+            Color[] colors = null;
 
             foreach (Character c in Character.GetAllCharacters())
             {
@@ -288,19 +288,19 @@ namespace bossadd.Patches
                     if (ci < 0 || ci > 3) continue;
                     // The colour array is read once, on first need, and shared for the rest of the
                     // loop.
-                    if (results == null) results = YagluthHeadColors.Get();
-                    YagluthHeadColorHint.Apply(c.gameObject, results[ci]);
+                    if (colors == null) colors = YagluthHeadColors.Get();
+                    YagluthHeadColorHint.Apply(c.gameObject, colors[ci]);
                     continue;
                 }
 
                 if (Utils.GetPrefabName(c.gameObject) != "GoblinKing") continue;
 
-                if (YagluthHeadState.GetPhase(c) == 1)
+                if (YagluthHeadState.GetPhase(c) == YagluthHeadState.PhaseActive)
                 {
                     int ai = YagluthHeadState.GetCorrectColor(c);
                     if (ai < 0 || ai > 3) continue;
-                    if (results == null) results = YagluthHeadColors.Get();
-                    YagluthHeadColorHint.Apply(c.gameObject, results[ai]);
+                    if (colors == null) colors = YagluthHeadColors.Get();
+                    YagluthHeadColorHint.Apply(c.gameObject, colors[ai]);
                 }
                 else if (YagluthHeadStunHandler.IsStunned(c))
                 {
@@ -320,14 +320,14 @@ namespace bossadd.Patches
             Vector3 pos = head.transform.position;
             // Heads only move horizontally toward a player farther than 20 units, at 4.5 units per
             // second; at 60 fps that is about 0.075 units per frame.
-            if (distance > 20f)
+            if (distance > YagluthHeadFixedValues.EngageRange)
             {
                 Vector3 dir = target.transform.position - head.transform.position;
                 dir.y = 0f;
                 if (dir.sqrMagnitude > 0.01f)
                 {
                     dir.Normalize();
-                    Vector3 delta = dir * (4.5f * Time.deltaTime);
+                    Vector3 delta = dir * (YagluthHeadFixedValues.ApproachSpeed * Time.deltaTime);
                     pos = new Vector3(pos.x + delta.x, pos.y, pos.z + delta.z);
                 }
             }
@@ -337,7 +337,7 @@ namespace bossadd.Patches
                 height = solidHeight;
             // The head is held 2 units above solid ground, and the height is set again each tick,
             // so it follows the terrain.
-            Vector3 finalPos = new Vector3(pos.x, height + 2f, pos.z);
+            Vector3 finalPos = new Vector3(pos.x, height + YagluthHeadFixedValues.HoverHeight, pos.z);
             MoveHeadRigidbody(head, finalPos, out _, out _);
         }
 
@@ -363,7 +363,7 @@ namespace bossadd.Patches
         {
             // Each pair that is closer than 4 units is pushed apart evenly along the line between
             // them; for example, heads 3 apart move 0.5 each and end 4 apart.
-            float minDistance = 4f;
+            float minDistance = YagluthHeadFixedValues.MinSeparation;
 
             var processed = new HashSet<ZDOID>();
 
@@ -413,7 +413,7 @@ namespace bossadd.Patches
             float distance = Vector3.Distance(head.transform.position, target.transform.position);
             // Firing uses the same 20-unit limit as following, so a head only shoots when it is
             // not closing distance.
-            if (distance > 20f) return;
+            if (distance > YagluthHeadFixedValues.BeamMaxRange) return;
 
             int id = head.gameObject.GetInstanceID();
             float now = Time.time;
@@ -482,8 +482,8 @@ namespace bossadd.Patches
             hit.m_damage.m_blunt = YagluthConfig.BeamDamageBlunt.Value * YagluthConfig.HeadBeamDamageMultiplier.Value;
             hit.m_blockable = true;
             hit.m_dodgeable = true;
-            hit.m_staggerMultiplier = 0.15f;
-            hit.m_pushForce = 15f;
+            hit.m_staggerMultiplier = YagluthHeadFixedValues.BeamStaggerMult;
+            hit.m_pushForce = YagluthHeadFixedValues.BeamPushForce;
             // The status-effect hash is used only as a tag that lets the BlockAttack patch
             // recognise head shots; no status effect of that name is applied here.
             hit.m_statusEffectHash = FireMarkerHash;
@@ -580,7 +580,7 @@ namespace bossadd.Patches
             {
                 if (!YagluthConfig.HeadPatternEnabled.Value) return true;
                 if (Utils.GetPrefabName(__instance.gameObject) != "GoblinKing") return true;
-                if (YagluthHeadState.GetPhase(__instance) != 1) return true;
+                if (YagluthHeadState.GetPhase(__instance) != YagluthHeadState.PhaseActive) return true;
 
                 if (Time.time - s_lastLogTime > 3f)
                 {
@@ -618,7 +618,7 @@ namespace bossadd.Patches
                 if (Utils.GetPrefabName(__instance.gameObject) != "GoblinKing") return true;
                 // ApplyDamage is blocked as well as Damage, so damage that reaches ApplyDamage
                 // without passing through Damage is still cancelled while phase is 1.
-                if (YagluthHeadState.GetPhase(__instance) != 1) return true;
+                if (YagluthHeadState.GetPhase(__instance) != YagluthHeadState.PhaseActive) return true;
                 // Returning false skips ApplyDamage, so the boss health does not change during
                 // phase 1.
                 return false;
@@ -656,7 +656,7 @@ namespace bossadd.Patches
 
             Character boss = YagluthHeadState.ResolveBoss(__instance);
             if (boss == null) return;
-            if (YagluthHeadState.GetPhase(boss) != 1) return;
+            if (YagluthHeadState.GetPhase(boss) != YagluthHeadState.PhaseActive) return;
 
             int deadColorIndex = YagluthHeadState.GetHeadColorIndex(__instance);
             bool isCorrect = YagluthHeadState.IsHeadCorrect(__instance);
@@ -677,7 +677,7 @@ namespace bossadd.Patches
             YagluthHeadState.MarkHeadResolved(__instance);
             // Phase 2 ends invulnerability at once, since both invulnerability patches only act
             // while the phase is 1.
-            YagluthHeadState.SetPhase(boss, 2);
+            YagluthHeadState.SetPhase(boss, YagluthHeadState.PhaseResolved);
             // The ZDO is sent right away so other clients see the phase change without waiting for
             // the next regular sync.
             ZDOMan.instance?.ForceSendZDO(boss.GetZDOID());
@@ -704,10 +704,10 @@ namespace bossadd.Patches
 
             Character boss = YagluthHeadState.ResolveBoss(__instance);
             if (boss == null) return;
-            if (YagluthHeadState.GetPhase(boss) != 1) return;
+            if (YagluthHeadState.GetPhase(boss) != YagluthHeadState.PhaseActive) return;
 
             YagluthHeadState.MarkHeadResolved(__instance);
-            YagluthHeadState.SetPhase(boss, 2);
+            YagluthHeadState.SetPhase(boss, YagluthHeadState.PhaseResolved);
             ZDOMan.instance?.ForceSendZDO(boss.GetZDOID());
             YagluthHeadColorHint.Restore(boss.gameObject);
             Plugin.Log.LogInfo($"[GoblinKing:머리패턴] (OnDeath 안전망 경로) 정답 처치 확정 — 오답이력={YagluthHeadState.GetWrongOccurred(boss)}");
@@ -741,7 +741,7 @@ namespace bossadd.Patches
         {
             if (Utils.GetPrefabName(__instance.gameObject) != "GoblinKing") return;
             // Phase 0 means no head pattern was started, so there are no heads to remove.
-            if (__state.Phase == 0) return;
+            if (__state.Phase == YagluthHeadState.PhaseInactive) return;
 
             ZNetView view = __instance.GetComponent<ZNetView>();
             // A view that is still valid means the boss object has not been torn down, so its

@@ -17,7 +17,7 @@ namespace bossadd.Patches
         {
             // The index into this array is the colour index stored on heads and in the
             // correct-colour key.
-            string[] hexes = { "#3060FF", "#30C040", "#F0D020", "#A030C0" };
+            string[] hexes = { YagluthHeadFixedValues.Color1, YagluthHeadFixedValues.Color2, YagluthHeadFixedValues.Color3, YagluthHeadFixedValues.Color4 };
             Color[] colors = new Color[4];
 
             for (int i = 0; i < 4; i++)

@@ -109,7 +109,7 @@ namespace bossadd.Patches
         /// </summary>
         private static void SwapModel(Character headChar, GameObject headGo)
         {
-            GameObject template = ZNetScene.instance?.GetPrefab("TrophyGoblinKing");
+            GameObject template = ZNetScene.instance?.GetPrefab(YagluthHeadFixedValues.TrophyPrefab);
             if (template == null)
             {
                 // The static flag limits this warning to one per session instead of one per
@@ -230,11 +230,11 @@ namespace bossadd.Patches
             }
 
             var cd = headGo.GetComponent<CharacterDrop>();
-            int ciCount = cd?.m_drops?.Count ?? 0;
+            int dropCount = cd?.m_drops?.Count ?? 0;
             // Clearing the drop list means killing a head yields no loot.
             cd?.m_drops.Clear();
 
-            Plugin.Log.LogInfo($"[GoblinKing:머리패턴] 체크시스 흔적 정리 — AudioSource {audioOff}개 비활성화, 드롭 {ciCount}개 제거.");
+            Plugin.Log.LogInfo($"[GoblinKing:머리패턴] 체크시스 흔적 정리 — AudioSource {audioOff}개 비활성화, 드롭 {dropCount}개 제거.");
         }
 
         /// <summary>야글루스 인벤토리에서 빔 아이템을 찾아 복제본을 머리 인벤토리에 넣고 장착한다.</summary>

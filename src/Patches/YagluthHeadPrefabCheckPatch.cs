@@ -14,8 +14,8 @@ namespace bossadd.Patches
         {
             try
             {
-                GameObject chassis = __instance.GetPrefab("Deathsquito");
-                GameObject trophy  = __instance.GetPrefab("TrophyGoblinKing");
+                GameObject chassis = __instance.GetPrefab(YagluthHeadFixedValues.ChassisPrefab);
+                GameObject trophy  = __instance.GetPrefab(YagluthHeadFixedValues.TrophyPrefab);
                 // Only logs are written here. Spawning does not read the results of this check.
                 if (chassis == null)
                     Plugin.Log.LogError(

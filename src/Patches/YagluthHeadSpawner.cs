@@ -15,7 +15,7 @@ namespace bossadd.Patches
         /// </summary>
         public static Character SpawnOne(Character boss, int colorIndex, Color color, bool isCorrect)
         {
-            GameObject prefab = ZNetScene.instance?.GetPrefab("Deathsquito");
+            GameObject prefab = ZNetScene.instance?.GetPrefab(YagluthHeadFixedValues.ChassisPrefab);
             if (prefab == null)
             {
                 Plugin.Log.LogError($"[GoblinKing:머리패턴] 머리 프리팹 'Deathsquito'을 찾을 수 없음 — " +
@@ -26,7 +26,7 @@ namespace bossadd.Patches
 
             // Radius 20 and hover height 2 are fixed here; index 0 lands at 45 degrees, index 1 at
             // 135, and so on.
-            Vector3 pos = ComputeRingPosition(boss.transform.position, colorIndex, 20f, 2f);
+            Vector3 pos = ComputeRingPosition(boss.transform.position, colorIndex, YagluthHeadFixedValues.SpawnRadius, YagluthHeadFixedValues.HoverHeight);
             GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);
             Character headChar = go.GetComponent<Character>();
             if (headChar == null)

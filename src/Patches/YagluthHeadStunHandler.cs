@@ -237,7 +237,7 @@ namespace bossadd.Patches
 
         public static void CheckExpiry(Character boss)
         {
-            if (YagluthHeadState.GetPhase(boss) != 1) return;
+            if (YagluthHeadState.GetPhase(boss) != YagluthHeadState.PhaseActive) return;
             if (ZNet.instance == null) return;
 
             ZNetView zView = boss.GetComponent<ZNetView>();
@@ -284,7 +284,7 @@ namespace bossadd.Patches
             // exists, which hides the countdown.
             string text = "";
             if (boss != null && ZNet.instance != null &&
-                YagluthHeadState.GetPhase(boss) == 1)
+                YagluthHeadState.GetPhase(boss) == YagluthHeadState.PhaseActive)
             {
                 ZNetView bossView = boss.GetComponent<ZNetView>();
                 ZDO zdo = bossView?.GetZDO();
@@ -349,16 +349,16 @@ namespace bossadd.Patches
             if (owner == null) return;
             if (Utils.GetPrefabName(owner.gameObject) != "GoblinKing") return;
 
-            UnityEngine.GameObject atkProp = s_attackProjectileField?.GetValue(__instance) as UnityEngine.GameObject;
-            string atkPropName = atkProp != null ? atkProp.name : "(null)";
+            UnityEngine.GameObject atkProj = s_attackProjectileField?.GetValue(__instance) as UnityEngine.GameObject;
+            string atkProjName = atkProj != null ? atkProj.name : "(null)";
 
             // The projectile name is read before the enabled check but only used after it.
             if (!YagluthConfig.MeteorEnabled.Value) return;
 
             string nameFilter = YagluthConfig.MeteorProjectileNameFilter.Value;
             if (string.IsNullOrEmpty(nameFilter)) return;
-            if (atkProp == null) return;
-            if (atkPropName.IndexOf(nameFilter, System.StringComparison.OrdinalIgnoreCase) < 0) return;
+            if (atkProj == null) return;
+            if (atkProjName.IndexOf(nameFilter, System.StringComparison.OrdinalIgnoreCase) < 0) return;
 
             float maxHp = owner.GetMaxHealth();
             if (maxHp <= 0f) return;

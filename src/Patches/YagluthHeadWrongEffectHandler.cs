@@ -31,7 +31,7 @@ namespace bossadd.Patches
             // Players are counted around the killed head, and around the boss only when no head is
             // given.
             Vector3 center = head != null ? head.transform.position : boss.transform.position;
-            float radius = 100f;
+            float radius = YagluthHeadFixedValues.WrongPenaltyRadius;
             int targetCount = 0;
             foreach (Player p in Player.GetAllPlayers())
             {
