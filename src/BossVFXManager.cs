@@ -182,10 +182,10 @@ namespace bossadd
         public static GameObject PlayAndDestroy(string prefabName, Vector3 position, float lifetime = 3f)
         {
             // 항상 SpawnSafe()(ZNetView/ZSyncTransform/ZSyncAnimation/Aoe 제거)를 사용한다.
-            GameObject prefab = SpawnSafe(prefabName, position, Quaternion.identity);
-            if (prefab != null && lifetime > 0f)
-                UnityEngine.Object.Destroy(prefab, lifetime);
-            return prefab;
+            GameObject vfx = SpawnSafe(prefabName, position, Quaternion.identity);
+            if (vfx != null && lifetime > 0f)
+                UnityEngine.Object.Destroy(vfx, lifetime);
+            return vfx;
         }
 
         #endregion

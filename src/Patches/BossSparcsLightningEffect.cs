@@ -48,7 +48,7 @@ namespace bossadd.Patches
         /// </summary>
         public static void ApplyBodyLightningSelf(GameObject root, Color color, float intensity, float scale, float spread, string logTag)
         {
-            if ((UnityEngine.Object)root == (UnityEngine.Object)null)
+            if (root == null)
                 return;
 
             // The scan result is cached per root, so particles added to the boss after the first
@@ -104,7 +104,7 @@ namespace bossadd.Patches
                 // Instantiate keeps the source's local rotation and scale, so only the position is
                 // reset to the bone origin.
                 clone.transform.localPosition = Vector3.zero;
-                ((UnityEngine.Object)clone).name = "BossAdd_BodySparcsClone";
+                clone.name = "BossAdd_BodySparcsClone";
                 foreach (var ps in clone.GetComponentsInChildren<ParticleSystem>(true))
                 {
                     // MainModule and EmissionModule are struct handles onto the system, so
@@ -208,7 +208,7 @@ namespace bossadd.Patches
         /// </summary>
         public static void ApplyClonedHornGlow(GameObject root, Color color, float intensity, float scale, string logTag)
         {
-            if ((UnityEngine.Object)root == (UnityEngine.Object)null)
+            if (root == null)
                 return;
 
             var gs = GetOrCreateBodyState(root);
@@ -219,7 +219,7 @@ namespace bossadd.Patches
             gs.Applied = true;
 
             GameObject sparcs = GetSparcsTemplate();
-            if ((UnityEngine.Object)sparcs == (UnityEngine.Object)null)
+            if (sparcs == null)
             {
                 Plugin.Log.LogWarning($"[{logTag}] 에이크쉬르 Sparcs 템플릿을 찾지 못해 '{root.name}' 뿔 발광 생략(재시도 안 함).");
                 return;
@@ -228,9 +228,9 @@ namespace bossadd.Patches
             Transform headBone = FindHeadOrHornBone(root);
             // If no head or horn bone is found, the effect attaches to the root transform at its
             // origin.
-            var inst = UnityEngine.Object.Instantiate(sparcs, (UnityEngine.Object)headBone != (UnityEngine.Object)null ? headBone : root.transform);
+            var inst = UnityEngine.Object.Instantiate(sparcs, headBone != null ? headBone : root.transform);
             inst.transform.localPosition = Vector3.zero;
-            ((UnityEngine.Object)inst).name = "BossAdd_HornSparcsClone";
+            inst.name = "BossAdd_HornSparcsClone";
 
             foreach (ParticleSystem ps in inst.GetComponentsInChildren<ParticleSystem>(true))
             {
@@ -243,7 +243,7 @@ namespace bossadd.Patches
             }
 
             gs.Clones.Add(inst);
-            string headTarget = (UnityEngine.Object)headBone != (UnityEngine.Object)null
+            string headTarget = headBone != null
                 ? $"본 '{headBone.name}'"
                 : "루트(머리/뿔 본을 못 찾아 폴백)";
             Plugin.Log.LogInfo($"[{logTag}] '{root.name}' {headTarget}에 뿔 발광(Sparcs 복제) 부착 완료.");
@@ -259,7 +259,7 @@ namespace bossadd.Patches
             {
                 foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
                 {
-                    if (((UnityEngine.Object)t).name.IndexOf(hk, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (t.name.IndexOf(hk, StringComparison.OrdinalIgnoreCase) >= 0)
                         return t;
                 }
             }
@@ -271,7 +271,7 @@ namespace bossadd.Patches
         {
             // Instance IDs are unique only among live objects in a session, so without Cleanup
             // these entries build up for bosses that have been destroyed.
-            int instanceId = ((UnityEngine.Object)root).GetInstanceID();
+            int instanceId = root.GetInstanceID();
             if (!s_bodyState.TryGetValue(instanceId, out BodyState state))
             {
                 state = new BodyState();
@@ -285,17 +285,17 @@ namespace bossadd.Patches
         /// </summary>
         private static HornState GetOrFindHorn(GameObject root, string logTag)
         {
-            int instanceId = ((UnityEngine.Object)root).GetInstanceID();
+            int instanceId = root.GetInstanceID();
             if (s_hornState.TryGetValue(instanceId, out var existing))
                 return existing;
 
             var state = new HornState();
             foreach (ParticleSystem ps in root.GetComponentsInChildren<ParticleSystem>(true))
             {
-                var rend = ((Component)ps).GetComponent<ParticleSystemRenderer>();
-                var mat = (UnityEngine.Object)rend != (UnityEngine.Object)null ? rend.sharedMaterial : null;
-                if ((UnityEngine.Object)mat != (UnityEngine.Object)null &&
-                    ((UnityEngine.Object)mat).name.IndexOf(SparcsMaterialName, StringComparison.OrdinalIgnoreCase) >= 0)
+                var rend = ps.GetComponent<ParticleSystemRenderer>();
+                var mat = rend != null ? rend.sharedMaterial : null;
+                if (mat != null &&
+                    mat.name.IndexOf(SparcsMaterialName, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     state.Sparcs.Add(ps);
                 }
@@ -320,22 +320,22 @@ namespace bossadd.Patches
             // The template points to a child of the prefab asset, not to a spawned instance, so
             // clones copy the prefab's settings.
             GameObject eikth = ZNetScene.instance?.GetPrefab("Eikthyr");
-            if ((UnityEngine.Object)eikth == (UnityEngine.Object)null)
+            if (eikth == null)
                 return null;
 
             foreach (ParticleSystem ps in eikth.GetComponentsInChildren<ParticleSystem>(true))
             {
-                var renderer = ((Component)ps).GetComponent<ParticleSystemRenderer>();
-                var mat = (UnityEngine.Object)renderer != (UnityEngine.Object)null ? renderer.sharedMaterial : null;
-                if ((UnityEngine.Object)mat != (UnityEngine.Object)null &&
-                    ((UnityEngine.Object)mat).name.IndexOf(SparcsMaterialName, StringComparison.OrdinalIgnoreCase) >= 0)
+                var renderer = ps.GetComponent<ParticleSystemRenderer>();
+                var mat = renderer != null ? renderer.sharedMaterial : null;
+                if (mat != null &&
+                    mat.name.IndexOf(SparcsMaterialName, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     s_sparcsTemplate = ps.gameObject;
                     break;
                 }
             }
 
-            if ((UnityEngine.Object)s_sparcsTemplate == (UnityEngine.Object)null)
+            if (s_sparcsTemplate == null)
                 Plugin.Log.LogWarning("[BossSparcs] 에이크쉬르 프리팹에서 'lightning_sparcs' 파티클 템플릿을 찾지 못함.");
             return s_sparcsTemplate;
         }
@@ -343,9 +343,9 @@ namespace bossadd.Patches
         /// <summary>보스 파괴/재스폰 시 캐시와 클론 정리(다음 생성에서 다시 스캔하도록).</summary>
         public static void Cleanup(GameObject root)
         {
-            if ((UnityEngine.Object)root == (UnityEngine.Object)null)
+            if (root == null)
                 return;
-            int instanceId = ((UnityEngine.Object)root).GetInstanceID();
+            int instanceId = root.GetInstanceID();
             // Only the scan is dropped here. The source particles are the boss's own objects and
             // are destroyed along with it.
             s_hornState.Remove(instanceId);
@@ -354,7 +354,7 @@ namespace bossadd.Patches
                 // Null checks are needed because clones parented under bones may already be gone
                 // when the boss is destroyed.
                 foreach (GameObject c in bodyState.Clones)
-                    if ((UnityEngine.Object)c != (UnityEngine.Object)null)
+                    if (c != null)
                         UnityEngine.Object.Destroy(c);
                 s_bodyState.Remove(instanceId);
             }

@@ -70,7 +70,7 @@ namespace bossadd.Patches
         {
             // The ring is drawn locally on each receiver; damage is resolved only by the owner's
             // coroutine.
-            ExpandingRingVFX.Create(pos, radius, RingColor, duration, 0f, 100f, 300f);
+            ExpandingRingVFX.Create(pos, radius, RingColor, duration, 0f, ExpandingRingDriver.DefaultRaycastHeightAbove, ExpandingRingDriver.DefaultRaycastMaxDistance);
         }
     }
 
