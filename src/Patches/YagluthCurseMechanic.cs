@@ -145,8 +145,7 @@ namespace bossadd.Patches
                 // one. That player can still be hit on the first frame if they are outside the old
                 // edge and inside the new one.
                 float prev = prevDist.TryGetValue(id, out float pv) ? pv : currentDist;
-                // wasOutside means the player was beyond the previous edge, that
-                // is, outside the ring.
+                // The player was beyond the previous edge, that is, outside the ring.
                 bool wasOutside = prev > prevRadius;
                 bool isInside = currentDist <= currentRadius;
 

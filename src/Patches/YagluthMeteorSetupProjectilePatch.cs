@@ -1,7 +1,4 @@
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using HarmonyLib;
-using UnityEngine;
 
 namespace bossadd.Patches
 {
