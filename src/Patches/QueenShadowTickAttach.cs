@@ -199,6 +199,11 @@ internal static class QueenShadowTickAttach
 
         // 실제 체력 감소는 다음 프레임에서 시작 HP와 비교해 측정합니다.
         yield return null;
+        // A player owned by another peer takes the hit on that peer, and its health reaches this
+        // peer with a later ZDO sync. The reading waits for it, at most until the next hit is due.
+        float deadline = Time.time + Mathf.Max(0.05f, QueenShadowTickConfig.DamageInterval.Value);
+        while (target != null && !target.IsOwner() && target.GetHealth() >= healthBefore && Time.time < deadline)
+            yield return null;
         FinishFixedDamage(tick, target, healthBefore, queenId);
     }
 
